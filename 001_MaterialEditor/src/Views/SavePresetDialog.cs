@@ -1,0 +1,68 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics.CodeAnalysis;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.MarkupExtensions;using MaterialEditor.Models;
+namespace MaterialEditor.Views
+{
+    public class SavePresetDialog : Window
+    {
+        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
+        internal global::Avalonia.Controls.TextBox PresetNameBox;
+
+        /// <summary>The name the user chose on save (null if cancelled).</summary>
+        public string? ResultName { get; private set; }
+
+        public SavePresetDialog()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>Initialize the dialog with material info for display.</summary>
+        public void Initialize(MtlMaterial material, string? suggestedName = null)
+        {
+            var vm = new SavePresetDialogViewModel
+            {
+                PresetName = suggestedName ?? $"Custom {material.Name}",
+                MaterialName = material.Name,
+                ShaderDisplay = $"{material.Shader}::{material.TemplateType}",
+                PropertyCount = $"{material.Properties.Count} properties"
+            };
+            DataContext = vm;
+
+            // Focus the text box and select all text
+            PresetNameBox.AttachedToVisualTree += (_, _) =>
+            {
+                PresetNameBox.Focus();
+                PresetNameBox.SelectAll();
+            };
+        }
+
+        private void OnSaveClick(object? sender, RoutedEventArgs e)
+        {
+            if (DataContext is SavePresetDialogViewModel vm && vm.CanSave)
+            {
+                ResultName = vm.PresetName.Trim();
+                Close(true);
+            }
+        }
+
+        private void OnCancelClick(object? sender, RoutedEventArgs e)
+        {
+            ResultName = null;
+            Close(false);
+        }
+
+        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
+        [ExcludeFromCodeCoverage]
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml){Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);};
+            PresetNameBox = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBox>("PresetNameBox")!;
+        }
+    }
+}
