@@ -425,6 +425,7 @@ namespace MaterialEditor
                 // The import count goes to stderr, so stdout stays free for callers that parse it.
                 int imported = JmtlFileService.ImportTocHashesFrom(mtlf, refMtlsPath);
                 Console.Error.WriteLine($"Imported {imported}/{mtlf.Materials.Count} TOC hashes from {Path.GetFileName(refMtlsPath)}");
+                mtlf.SyncTocHashesToMaterials();
 
                 // This writes back in the layout the file was read in. With a companion folder,
                 // the per-material files are rewritten. Without one, the bank file itself is
@@ -511,6 +512,7 @@ namespace MaterialEditor
                 }
 
                 Console.Error.WriteLine($"Computed {computed} TOC hashes from paths under {rootNorm}");
+                mtlf.SyncTocHashesToMaterials();
 
                 if (mtlf.JmtlSourceDir != null)
                     jmtlSvc.WriteDirectory(mtlf, filePath);

@@ -20,7 +20,7 @@ public partial class JmtlFileService
         public string OldPath { get; init; } = "";
         public string Action { get; init; } = "";
         public string VariantSuffix { get; init; } = "";
-        public string Intent { get; init; } = "";
+        public string Intent { get; init; } = "unknown";
         public int CandidateCount { get; init; }
     }
 

@@ -25,76 +25,6 @@ public partial class JmtlFileService
         ["nrMap@ref"] = "g_nrmMap@ref",
     };
 
-    /// <summary>
-    /// Facepaint detection: True if a Textures...\dds contains "facepaint"
-    /// (case-insensitive) in its filename.
-    /// </summary>
-    private static bool DetectFacepaintDecalTexture(out bool hasNormal, ref WriteCtx ctx)
-    {
-        bool foundNormal = false;
-        bool foundColor = false;
-        try
-        {
-            void ProcessFolder(string folder)
-            {
-                if (!Directory.Exists(folder)) return;
-                foreach (var f in Directory.EnumerateFiles(folder, "*.dds", SearchOption.TopDirectoryOnly))
-                {
-                    string nameLower = Path.GetFileNameWithoutExtension(f).ToLowerInvariant();
-                    // Only files whose name has a face-paint marker count. "facepaint", "_fp_", a
-                    // trailing "_fp" or a leading "fp_" all qualify, so "body_fp" matches but
-                    // "fpbody" does not.
-                    if (!(nameLower.Contains("facepaint") || nameLower.Contains("_fp_") || nameLower.EndsWith("_fp") || nameLower.StartsWith("fp_"))) continue;
-                    // Normal-map suffixes mark a normal texture. Any other face-paint file counts
-                    // as colour, so a name with an unknown suffix is treated as colour.
-                    if (nameLower.EndsWith("_nrm") || nameLower.EndsWith("_normal") || nameLower.EndsWith("_n")
-                        || nameLower.EndsWith("_nm") || nameLower.Contains("_nrm_") || nameLower.Contains("_normal_"))
-                    {
-                        foundNormal = true;
-                    }
-                    else
-                    {
-                        foundColor = true;
-                    }
-                }
-            }
-
-            var texDir = Path.Combine(ctx.modelDir, "Textures");
-            ProcessFolder(texDir);
-            // Also scan for material-specific subfolders (e.g. Textures2206, Textures2209)
-            foreach (var subDir in Directory.EnumerateDirectories(ctx.modelDir))
-            {
-                string subName = Path.GetFileName(subDir);
-                // The plain Textures folder is excluded here because it was already scanned above,
-                // so its files are not visited twice.
-                if (subName.StartsWith("Textures", StringComparison.OrdinalIgnoreCase)
-                    && !subName.Equals("Textures", StringComparison.OrdinalIgnoreCase))
-                {
-                    ProcessFolder(subDir);
-                }
-            }
-        }
-        catch { }
-        hasNormal = foundNormal;
-        // The return value reports a colour texture only. A folder holding just a face-paint
-        // normal returns false, with hasNormal set to true.
-        return foundColor;
-    }
-
-    /// <summary>
-    /// Cached wrapper around DetectFacepaintDecalTexture.
-    /// </summary>
-    private static bool NeedFacepaintDecalTexture(out bool hasNormal, ref WriteCtx ctx)
-    {
-        // Detection runs once per WriteCtx. The out parameter is written straight into ctx, so
-        // both flags stay cached together. ctx is passed by ref so the cache survives for the
-        // caller.
-        if (ctx.cachedHasFacepaint == null)
-            ctx.cachedHasFacepaint = DetectFacepaintDecalTexture(out ctx.cachedHasFacepaintNormal, ref ctx);
-        hasNormal = ctx.cachedHasFacepaintNormal;
-        return ctx.cachedHasFacepaint.Value;
-    }
-
     private record FieldDef(int Index, string PropName, FT Type, object? Default = null);
 
     private static List<FieldDef> InferWriteSchema(MtlMaterial mat)
@@ -117,10 +47,6 @@ public partial class JmtlFileService
         }
         return cols;
     }
-
-    public readonly partial record struct BakeDecision(
-        string Slot, string Field, ulong OldHash, ulong NewHash, string Reason,
-        string TargetPath);
 
     private static MtlPropertyValue? FindProp(MtlMaterial mat, string name)
     {

@@ -6,6 +6,15 @@ using MaterialEditor.Models;
 
 namespace MaterialEditor.Services
 {
+    /// <summary>How a texture @ref of an audited material resolves against the local files.</summary>
+    public enum RefStatus
+    {
+        OK,
+        CrossVariant,
+        NoLocalMatch,
+        Zero,
+    }
+
     public class MaterialAuditService
     {
         private readonly ShaderDatabaseService? _dbService;

@@ -96,7 +96,7 @@ namespace MaterialEditor.Services
             });
         }
 
-        private static string ShaderName(byte t) { switch(t) {
+        internal static string ShaderName(byte t) { switch(t) {
             case 0x01: return "yCh_hairAniso";
             case 0x02: return "yCh_pbrTranslucency";
             case 0x03: return "yCh_emissive";
@@ -127,7 +127,12 @@ namespace MaterialEditor.Services
         }}
 
 
-        private static string TemplateName(byte t) { switch(t) {
+        /// <summary>The type bytes of the shader table below (ShaderName / TemplateName).</summary>
+        internal static readonly byte[] Known2K26Types =
+            { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0A, 0x0B, 0x0C,
+              0x12, 0x13, 0x14, 0x15, 0x16, 0x17, 0x18, 0x19, 0x1A, 0x1B, 0x1C, 0x1D };
+
+        internal static string TemplateName(byte t) { switch(t) {
             case 0x01: return "Anisotropic";
             case 0x02: return "Translucency";
             case 0x03: return "Illumination";
@@ -230,7 +235,7 @@ namespace MaterialEditor.Services
             Directory.CreateDirectory(jmtlDir);
 
             // Auto-fill @ref slots based on which textures actually exist on disk.
-            TextureRefService.SyncMaterialRefs(file.Materials, mtlsPath, jmtlDir);
+            TextureRefService.SyncMaterialRefs(file.Materials, mtlsPath, jmtlDir: jmtlDir);
 
             bool isCharacter = TextureRefService.IsCharacterPath(mtlsPath);
 
@@ -324,7 +329,7 @@ private static void EnsureFacepaintFeatureActivation(MtlFile file, string mtlsPa
             {
                 // The normal slot is added only when the facepaint texture exists and has a
                 // normal. The out value is read only when the call returns true.
-                if (FacepaintTextureExistsAndNormal(modelDir!, out bool hasNrm) && hasNrm)
+                if (DetectFacepaintTexture(modelDir!, out bool hasNrm) && hasNrm)
                 {
                     m.Properties.Add(new MtlPropertyValue { Name = "g_facepaintNrm@ref", Type = MtlPropertyType.Hash, Value = 0UL });
                 }
@@ -333,7 +338,7 @@ private static void EnsureFacepaintFeatureActivation(MtlFile file, string mtlsPa
         else
         {
             // The facepaint texture is not referenced: add the slot with a '0' (null) reference.
-            if (FacepaintTextureExistsAndNormal(modelDir!, out bool hasNrm))
+            if (DetectFacepaintTexture(modelDir!, out bool hasNrm))
             {
                 m.Properties.Add(new MtlPropertyValue { Name = "facepaint@ref", Type = MtlPropertyType.Hash, Value = 0UL });
                 
@@ -391,7 +396,7 @@ public void WriteDirectoryBake(
     MtlFile file,
     string mtlsPath,
     JmtlHashDb vanillaDb,
-    Dictionary<ulong, string> localModDb,
+    Dictionary<ulong, string>? localModDb,
     List<BakeDecision>? report = null,
     TextureHashDb? vanillaTexDb = null)
 {
@@ -490,7 +495,7 @@ public static int ResolveBakeTimeTocHashes(
     MtlFile file,
     string mtlsPath,
     JmtlHashDb vanillaDb,
-    Dictionary<ulong, string> localModDb,
+    Dictionary<ulong, string>? localModDb,
     List<BakeDecision>? report = null)
 {
     if (file.Materials.Count == 0 || string.IsNullOrEmpty(mtlsPath))
