@@ -43,8 +43,8 @@ public class UpdaterIpcServer : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
-        _disposed = true;
         Stop();
+        _disposed = true;
         try { _cts.Dispose(); } catch { }
     }
 
