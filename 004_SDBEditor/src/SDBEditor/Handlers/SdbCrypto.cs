@@ -71,10 +71,10 @@ namespace SDBEditor.Handlers
             if (data == null) throw new ArgumentNullException(nameof(data));
             if (data.Length == 0) return Array.Empty<byte>();
             // WWE2K26 calls ProcessB identically for Mangle and Demangle, while Legacy passes the
-            // direction through the encrypt flag.
+            // direction through the encode flag.
             return format == SdbFormat.WWE2K26
                 ? StringTransform.ProcessB(data, address)
-                : StringTransform.ProcessA(data, (int)address, encrypt: false);
+                : StringTransform.ProcessA(data, (int)address, encode: false);
         }
 
         public static byte[] Mangle(byte[] data, uint address, SdbFormat format)
@@ -83,7 +83,7 @@ namespace SDBEditor.Handlers
             if (data.Length == 0) return Array.Empty<byte>();
             return format == SdbFormat.WWE2K26
                 ? StringTransform.ProcessB(data, address)
-                : StringTransform.ProcessA(data, (int)address, encrypt: true);
+                : StringTransform.ProcessA(data, (int)address, encode: true);
         }
 
         /// <summary>

@@ -1,14 +1,8 @@
 using Newtonsoft.Json;
 using Supabase;
-using Supabase.Gotrue;
-using Supabase.Gotrue.Exceptions;
 using Supabase.Realtime;
 using Supabase.Realtime.Channel;
 using Supabase.Realtime.PostgresChanges;
-using Supabase.Realtime.PostgresChanges.Interfaces;
-using Supabase.Realtime.Socket;
-using Supabase.Storage;
-using Supabase.Storage.Exceptions;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Mail;

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Supabase;
 using Supabase.Postgrest;
-using Supabase.Postgrest.Exceptions;
 using SDBEditor.Handlers;
 using SDBEditor.Models;
 

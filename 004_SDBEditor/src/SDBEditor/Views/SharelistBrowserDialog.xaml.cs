@@ -367,6 +367,9 @@ namespace SDBEditor.Views
                     {
                         SharelistManager.Instance.CurrentMetadata = new SharelistMetadata();
                     }
+                    // The service reads the title and description from the exported file's metadata.
+                    SharelistManager.Instance.CurrentMetadata.Title = title;
+                    SharelistManager.Instance.CurrentMetadata.Description = description;
 
                     var exported = await SharelistManager.Instance.ExportToFileAsync(
                         tempFile, SharelistManager.Instance.CurrentMetadata);
@@ -378,7 +381,7 @@ namespace SDBEditor.Views
 
                     ShowLoading(true, "Uploading to database...");
 
-                    var (id, message) = await _dbService.UploadSharelistAsync(tempFile, title, description, forceAnonymous);
+                    var (id, message) = await _dbService.UploadSharelistAsync(tempFile, forceAnonymous: forceAnonymous);
 
                     // Storing the returned id links the loaded list to the online entry, so the
                     // next upload from it is offered as an update.
@@ -440,7 +443,14 @@ namespace SDBEditor.Views
 
                     ShowLoading(true, "Uploading sharelist...");
 
-                    var (id, message) = await _dbService.UploadSharelistAsync(filePath, title, description, forceAnonymous);
+                    // The title and description reach the row through a copy of the file with them in its metadata.
+                    var metadata = SharelistManager.GetFileMetadata(filePath);
+                    metadata.Title = title;
+                    metadata.Description = description;
+                    var tempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(filePath));
+                    await SharelistManager.ExportToFileAsync(tempFile, metadata, SharelistManager.ReadEntries(filePath));
+                    var (id, message) = await _dbService.UploadSharelistAsync(tempFile, forceAnonymous: forceAnonymous);
+                    try { System.IO.File.Delete(tempFile); } catch { }
 
                     ShowLoading(false);
 
