@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using SDBEditor.Handlers;
+using SDBEditor.Services;
 using Microsoft.Win32;
 
 namespace SDBEditor.Views

@@ -6,6 +6,7 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using SDBEditor.Handlers;
+using SDBEditor.Services;
 
 namespace SDBEditor.Views;
 

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using Microsoft.Win32;
 using System.Threading.Tasks;
 using System.IO;
-using RollbackDialog;
 using SDBEditor.Handlers;
 using SDBEditor.Services;
 using SDBEditor.Models;
@@ -1013,42 +1012,15 @@ namespace SDBEditor.Views
 
         /// <summary>
         /// XAML Click handlers need the RoutedEventHandler signature, so the buttons in the item
-        /// template land on this overload and not on the MouseButtonEventArgs one above. The item
-        /// to act on is read from the button's Tag, which the template binds to the row's view
-        /// model.
+        /// template land on this overload, which hands the click on to the MouseButtonEventArgs one
+        /// above (download, then the offer to import it now), as Update and Delete do.
         /// </summary>
-        private async void DownloadButton_Click(object sender, RoutedEventArgs e)
+        private void DownloadButton_Click(object sender, RoutedEventArgs e)
         {
             if (sender is Button button && button.Tag is OnlineSharelistItemViewModel item)
             {
-                // Show folder browser for download location
-                var folderDialog = new System.Windows.Forms.FolderBrowserDialog
-                {
-                    Description = "Select download location",
-                    ShowNewFolderButton = true
-                };
-
-                if (folderDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                {
-                    try
-                    {
-                        ShowLoading(true, "Downloading sharelist...");
-
-                        var downloadPath = await _dbService.DownloadSharelistAsync(item.Id, folderDialog.SelectedPath);
-
-                        ShowLoading(false);
-                        if (!string.IsNullOrEmpty(downloadPath))
-                        {
-                            MessageBox.Show($"Sharelist downloaded successfully to:\n{downloadPath}",
-                                "Download Complete", MessageBoxButton.OK, MessageBoxImage.Information);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        ShowLoading(false);
-                        MessageBox.Show($"Download failed: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                    }
-                }
+                var border = new Border { Tag = item };
+                DownloadButton_Click(border, null);
             }
         }
 
