@@ -143,3 +143,21 @@ public class BoolToGridLengthConverter : IValueConverter
         return BindingNotification.UnsetValue;
     }
 }
+
+/// <summary>True for a property name that names a texture (MainWindow's texture-name rule).</summary>
+public class IsTexturePropertyConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        value is string name && MaterialEditor.Views.MainWindow.IsTextureProperty(name);
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        BindingNotification.UnsetValue;
+}
+
+/// <summary>Negates a bool, both ways.</summary>
+public class InverseBoolConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
+}

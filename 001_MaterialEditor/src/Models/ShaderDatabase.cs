@@ -247,7 +247,9 @@ public class ShaderDatabase
             }
         }
         var flatKey = shader + "::" + templateType;
-        return Schemas.TryGetValue(flatKey, out var s) ? s : null;
+        if (Schemas.TryGetValue(flatKey, out var s)) return s;
+        // Scanned schemas are stored under format-prefixed keys; asked for no format, any format's serves.
+        return gameFormat == null ? Schemas.Values.FirstOrDefault(x => x.Shader == shader && x.TemplateType == templateType) : null;
     }
 
     /// <summary>

@@ -258,7 +258,7 @@ public class ShaderDatabaseService
         }
     }
 
-    private void LearnPresetFromMaterial(MtlMaterial material, string filePath, string gameFormat)
+    public void LearnPresetFromMaterial(MtlMaterial material, string filePath, string gameFormat, string? presetName = null)
     {
         // Unlike schema and profile learning, which also accept shaderless materials that have
         // properties, presets need both a shader and at least one property.
@@ -266,7 +266,7 @@ public class ShaderDatabaseService
         if (material.Properties.Count == 0) return;
 
         // Derive a human-readable name: character_ClassName or just character folder name
-        var presetName = DerivePresetName(filePath, material.Name);
+        presetName ??= DerivePresetName(filePath, material.Name);
 
         var preset = new ShaderPreset
         {

@@ -53,7 +53,7 @@ namespace MaterialEditor.ViewModels
                     // it's unlinked we need to refresh the displayed hash text.
                     NotifyJmtlLinkChanged();
                     // Changing the slot name can change the suggested shader
-                    if (_dbService.SuggestShaderForSlot(value).shader != Shader)
+                    if (_dbService.SuggestShaderForSlot(value).Shader != Shader)
                     {
                         OnPropertyChanged(nameof(SuggestedShader));
                     }
@@ -61,7 +61,7 @@ namespace MaterialEditor.ViewModels
             }
         }
 
-        public string SuggestedShader => _dbService.SuggestShaderForSlot(Name).shader;
+        public string SuggestedShader => _dbService.SuggestShaderForSlot(Name).Shader;
 
         public string Shader
         {
@@ -487,8 +487,8 @@ namespace MaterialEditor.ViewModels
                 Material.Properties.Select(p => p.Name));
 
             return _dbService.GetBaselineDefaults(Shader, TemplateType, formatKey)
-                .Where(t => !existingNames.Contains(t.name))
-                .Select(t => t.name)
+                .Where(t => !existingNames.Contains(t.Name))
+                .Select(t => t.Name)
                 .ToList();
         }
 

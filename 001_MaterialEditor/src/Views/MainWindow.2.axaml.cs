@@ -78,40 +78,7 @@ namespace MaterialEditor.Views
         private async Task OnShowMessageRequested(string title, string message)
         {
             // Always info style with one OK button; the caller can't get a choice back from it.
-            await MessageBoxManager.GetMessageBoxStandard(title, message, ButtonEnum.Ok, Icon.Info).ShowAsync();
-        }
-
-        private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
-        {
-            // Only show dialog if there are unsaved changes
-            if (DataContext is MainWindowViewModel viewModel && viewModel.HasUnsavedChanges)
-            {
-                // Cancel first so the window stays open while the prompt is awaited; async void
-                // means the close would otherwise go ahead before the user answers.
-                e.Cancel = true;
-                
-                var result = await StyledMessageBox.ShowAsync("Unsaved Changes",
-                    "You have unsaved changes. Do you want to save before exiting?",
-                    StyledMessageBox.StyledMessageBoxButton.YesNoCancel,
-                    StyledMessageBox.StyledMessageBoxIcon.Warning);
-
-                if (result == StyledMessageBox.StyledMessageBoxResult.Yes)
-                {
-                    // Close is called after the save whether or not it succeeded, so a failed or
-                    // cancelled save still exits with the changes lost.
-                    await viewModel.SaveFileCommand.ExecuteAsync(null);
-                    // Calling Close again raises Closing again; this only goes through if the save
-                    // cleared HasUnsavedChanges, otherwise the prompt shows again.
-                    Close();
-                }
-                else if (result == StyledMessageBox.StyledMessageBoxResult.No)
-                {
-                    // Choosing No still calls Close, so with HasUnsavedChanges still set the same
-                    // prompt comes back rather than exiting.
-                    Close();
-                }
-                // Cancel = do nothing, stay open
-            }
+            await MessageBoxManager.GetMessageBoxStandard(title, message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info).ShowAsync();
         }
 
         private void OnExitClick(object? sender, RoutedEventArgs e)
@@ -134,7 +101,7 @@ namespace MaterialEditor.Views
                 "About Material Editor",
                 "Material Editor v1.9.0\n\nWWE 2K21-2K25 / NBA 2K Material Editor\nBased on the MTLs Format Specification\n\nFeatures:\n• Full format support: V5 (2K21-2K23), V6/V1 (2K24), V6/V3 (2K25)\n• Auto-retarget on open to selected game target\n• Drag & drop MTLS/MCD files\n• Texture @ref auto-sync with FNV-1a hashing\n• Self-improving shader database\n• Shader and property type evolution handling\n• Cross-game conversion (yCS_* ↔ yCh_*)\n\nCreated for the modding community.",
                 ButtonEnum.Ok,
-                Icon.Info).ShowAsync();
+                MsBox.Avalonia.Enums.Icon.Info).ShowAsync();
         }
 
         /// <summary>

@@ -16,7 +16,6 @@ using CommunityToolkit.Mvvm.Input;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using MaterialEditor.Models;
-using MaterialEditor.AssetManager.Persistence;
 
 namespace MaterialEditor.Views;
 
@@ -44,9 +43,10 @@ public partial class MainWindow : Window
         // The link column's width follows the window's IsDualFormat flag through the
         // BoolToGridLength resource, with "*" passed as the width for true. Without that resource
         // the converter is null and the binding yields a bool that cannot become a width.
+        // A column definition is not in the visual tree, so it binds to this window directly.
         linkColumn.Bind(ColumnDefinition.WidthProperty, new Binding("DataContext.IsDualFormat")
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
+            Source = this,
             Converter = this.FindResource("BoolToGridLength") as IValueConverter,
             ConverterParameter = "*"
         });

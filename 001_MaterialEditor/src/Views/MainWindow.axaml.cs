@@ -17,6 +17,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        InitializeTemplates();
 
         var viewModel = new MainWindowViewModel();
         DataContext = viewModel;
@@ -41,6 +42,7 @@ public partial class MainWindow : Window
         viewModel.BrowseModRootRequested += OnBrowseModRootRequested;
         viewModel.ShowTexturePathDialogRequested += OnShowTexturePathDialogRequested;
         viewModel.BrowseJmtlFileRequested += OnBrowseJmtlFileRequested;
+        viewModel.ShowPropertyEditorRequested += OnShowPropertyEditorRequested;
 
         // Handle drag-and-drop
         AddHandler(DragDrop.DropEvent, OnDrop);
@@ -125,9 +127,9 @@ public partial class MainWindow : Window
     private void OnDragOver(object? sender, DragEventArgs e)
     {
         // Check if the drag contains files
-        if (e.Data.Contains(DataFormats.Files))
+        if (e.DataTransfer.Contains(DataFormat.File))
         {
-            var files = e.Data.GetFiles();
+            var files = e.DataTransfer.TryGetFiles();
             if (files != null)
             {
                 // This list must stay in step with the extensions OnDrop acts on, or the cursor
@@ -159,10 +161,10 @@ public partial class MainWindow : Window
     /// </summary>
     private async void OnDrop(object? sender, DragEventArgs e)
     {
-        if (!e.Data.Contains(DataFormats.Files))
+        if (!e.DataTransfer.Contains(DataFormat.File))
             return;
 
-        var files = e.Data.GetFiles()?.ToList();
+        var files = e.DataTransfer.TryGetFiles()?.ToList();
         if (files == null || files.Count == 0)
             return;
 
@@ -202,7 +204,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void PropertyTextBox_GotFocus(object? sender, Avalonia.Input.GotFocusEventArgs e)
+    private void PropertyTextBox_GotFocus(object? sender, Avalonia.Input.FocusChangedEventArgs e)
     {
         if (sender is TextBox textBox && textBox.DataContext is PropertyViewModel property)
         {
@@ -269,7 +271,7 @@ public partial class MainWindow : Window
     /// Exact names are compared without regard to case, but the suffix list is case-sensitive and
     /// lists each casing explicitly; a name such as "normalMAP" matches neither.
     /// </summary>
-    private static bool IsTextureProperty(string name)
+    internal static bool IsTextureProperty(string name)
     {
         var texturePatterns = new[] {
             "colorMap", "g_nrmMap", "g_mPixMsk", "g_comboMap", "g_mHairDyeMap", "flowMap",
@@ -302,6 +304,12 @@ public partial class MainWindow : Window
             return (true, dialog.ResultName, dialog.ResultType);
         }
         return null;
+    }
+
+    private async Task<MtlPropertyValue?> OnShowPropertyEditorRequested(MtlPropertyValue property)
+    {
+        var dialog = new PropertyEditorDialog(property);
+        return await dialog.ShowDialog<bool?>(this) == true ? dialog.Result : null;
     }
 
     private async Task OnShowMaterialSettingsRequested(MaterialViewModel material)

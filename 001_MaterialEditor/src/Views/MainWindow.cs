@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using MaterialEditor.Converters;
@@ -63,6 +64,24 @@ namespace MaterialEditor.Views
                 Converter = (IValueConverter?)this.FindResource("GameTargetConverter")
             });
             return textBlock;
+        }
+
+        /// <summary>
+        /// Gives the material list, the property list and the game-target selector their row
+        /// templates (BuildMaterialSlotRow, PropertyListTemplates, CreateGameTargetText).
+        /// </summary>
+        private void InitializeTemplates()
+        {
+            MaterialList.ItemsPanel = new FuncTemplate<Panel?>(CreateItemsPanel);
+            MaterialList.ItemTemplate = new FuncDataTemplate<MaterialViewModel>((_, _) =>
+            {
+                var border = new Border { Child = BuildMaterialSlotRow(), Background = Avalonia.Media.Brushes.Transparent };
+                border.PointerPressed += MaterialItem_PointerPressed;
+                return border;
+            });
+            PropertyList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)PropertyListTemplates.BuildItemsPanel());
+            PropertyList.ItemTemplate = new FuncDataTemplate<PropertyViewModel>((_, _) => PropertyListTemplates.BuildPropertyRow(this));
+            GameTargetBox.ItemTemplate = new FuncDataTemplate<MaterialEditor.Models.GameTarget>((_, _) => CreateGameTargetText());
         }
 
         /// <summary>

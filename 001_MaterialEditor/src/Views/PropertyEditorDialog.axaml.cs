@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media.Immutable;
 using MaterialEditor.Models;
-using MaterialEditor.Utilities;
 
 namespace MaterialEditor.Views
 {

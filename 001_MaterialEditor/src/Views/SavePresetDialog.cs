@@ -9,11 +9,8 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;using MaterialEditor.Models;
 namespace MaterialEditor.Views
 {
-    public class SavePresetDialog : Window
+    public partial class SavePresetDialog : Window
     {
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-        internal global::Avalonia.Controls.TextBox PresetNameBox;
-
         /// <summary>The name the user chose on save (null if cancelled).</summary>
         public string? ResultName { get; private set; }
 
@@ -55,14 +52,6 @@ namespace MaterialEditor.Views
         {
             ResultName = null;
             Close(false);
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.0.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml){Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);};
-            PresetNameBox = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBox>("PresetNameBox")!;
         }
     }
 }
