@@ -217,10 +217,10 @@ namespace MaterialEditor.ViewModels
                     _mtlService.WriteFile(_file, path);
                 }
                 _filePath = path;
-                HasUnsavedChanges = false;
-                StatusMessage = $"Saved {Path.GetFileName(path)}" + (IsDualFormat && !JmtlFileService.IsJmtlPath(path) ? " (dual format)" : "");
+                // The save may have set TOC hashes: the slots show them, and that is no edit.
                 foreach (var m in Materials) m.NotifyJmtlLinkChanged();
                 HasUnsavedChanges = false;
+                StatusMessage = $"Saved {Path.GetFileName(path)}" + (IsDualFormat && !JmtlFileService.IsJmtlPath(path) ? " (dual format)" : "");
             }
             catch (Exception ex)
             {
@@ -255,7 +255,7 @@ namespace MaterialEditor.ViewModels
             if (SelectedMaterial is not MaterialViewModel material || ShowAddPropertyDialogRequested == null) return;
             var answer = await ShowAddPropertyDialogRequested(material.Shader, material.TemplateType);
             if (answer is not (true, var name, var type)) return;
-            AddPropertyTo(material, new MtlPropertyValue { Name = name, Type = type, Value = DefaultFor(type) });
+            AddPropertyTo(material, new MtlPropertyValue { Name = name, Type = type, Value = PropertyViewModel.GetDefaultForType(type) });
             StatusMessage = $"Added property {name}";
         }
 
@@ -292,17 +292,6 @@ namespace MaterialEditor.ViewModels
             material.PropertyViewModels.Add(new PropertyViewModel(property));
             HasUnsavedChanges = true;
         }
-
-        private static object DefaultFor(MtlPropertyType type) => type switch
-        {
-            MtlPropertyType.Float => 0f,
-            MtlPropertyType.Vec2 => new float[2],
-            MtlPropertyType.Vec3 => new float[3],
-            MtlPropertyType.Vec4 => new float[4],
-            MtlPropertyType.String => "",
-            MtlPropertyType.Hash => 0UL,
-            _ => 0,
-        };
 
         [RelayCommand]
         private void ModifyMaterial() => SelectedMaterial?.ApplyTemplateCommand.Execute(null);

@@ -297,7 +297,7 @@ namespace MaterialEditor.ViewModels
       return 0;
     }
 
-    private object? GetDefaultForType(MtlPropertyType type) => type switch
+    internal static object? GetDefaultForType(MtlPropertyType type) => type switch
     {
       MtlPropertyType.Bool => 0,
       MtlPropertyType.Int => 0,
