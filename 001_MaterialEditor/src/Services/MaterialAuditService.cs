@@ -210,7 +210,7 @@ namespace MaterialEditor.Services
         /// <c>Textures/</c>). Catches cross-variant overrides where a JMTL in
         /// <c>Materials_Exalted/</c> references a file shipped in <c>Textures/</c>.
         /// </summary>
-        private static IEnumerable<(string fullPath, string variantSuffix)> EnumerateLocalDdsFiles(string modelDir)
+        internal static IEnumerable<(string fullPath, string variantSuffix)> EnumerateLocalDdsFiles(string modelDir)
         {
             // A missing or unreadable directory yields nothing, and the caller then treats every
             // reference as NoLocalMatch.
@@ -256,12 +256,15 @@ namespace MaterialEditor.Services
         /// Extracts the variant suffix from the source JMTL directory (e.g.
         /// <c>Materials_Exalted/</c> → <c>"Exalted"</c>, <c>Materials/</c> → <c>""</c>).
         /// </summary>
-        private static string GetJmtlVariantSuffixFromFile(MtlFile file)
+        private static string GetJmtlVariantSuffixFromFile(MtlFile file) => GetJmtlVariantSuffix(file.JmtlSourceDir);
+
+        /// <summary>The variant suffix of a JMTL folder; "" for none, Materials/ or another name.</summary>
+        internal static string GetJmtlVariantSuffix(string? jmtlSourceDir)
         {
             // With no source directory the material counts as canonical, so canonical Textures
             // files match it.
-            if (string.IsNullOrEmpty(file.JmtlSourceDir)) return "";
-            string variantDirName = Path.GetFileName(file.JmtlSourceDir.TrimEnd('/', '\\'));
+            if (string.IsNullOrEmpty(jmtlSourceDir)) return "";
+            string variantDirName = Path.GetFileName(jmtlSourceDir.TrimEnd('/', '\\'));
             if (string.Equals(variantDirName, "Materials", StringComparison.OrdinalIgnoreCase))
                 return "";
             // A directory not named Materials* also falls back to canonical.

@@ -62,8 +62,9 @@ public static class TextureRefService
 
     /// <summary>
     /// Points texture @refs at the textures of the mod: a ref whose hash is not one of the local
-    /// textures, but which the texture DB names, is re-pointed to the local texture of the same name
-    /// (from the Textures* folder that matches the JMTL folder's variant, else the plain one).
+    /// textures (MaterialAuditService's Textures*/ and 2d/ folders), but which the texture DB names, is
+    /// re-pointed to the local texture of the same name (from the folder that matches the JMTL
+    /// folder's variant, else the first found).
     /// Returns how many refs changed.
     /// </summary>
     public static int SyncMaterialRefs(IList<MtlMaterial> materials, string mtlsPath, TextureHashDb? texDb = null, string? jmtlDir = null) =>
@@ -84,28 +85,19 @@ public static class TextureRefService
         var dir = Path.GetDirectoryName(Path.GetFullPath(mtlsPath));
         if (modRoot == null || dir == null) return 0;
 
-        string variant = "";
-        if (!string.IsNullOrEmpty(jmtlDir))
-        {
-            var jmtlName = Path.GetFileName(jmtlDir.TrimEnd('/', '\\'));
-            if (jmtlName.Length > "Materials".Length) variant = jmtlName["Materials".Length..].TrimStart('_');
-        }
-        // stem -> game path; the folder of the JMTL's own variant wins over the plain one.
+        string variant = MaterialAuditService.GetJmtlVariantSuffix(jmtlDir);
+        // stem -> game path; the folder of the JMTL's own variant wins over the others.
         var localHashes = new HashSet<ulong>();
         var byStem = new Dictionary<string, (string Path, bool SameVariant)>(StringComparer.OrdinalIgnoreCase);
-        foreach (var sub in Directory.EnumerateDirectories(dir, "Textures*"))
+        foreach (var (dds, suffix) in MaterialAuditService.EnumerateLocalDdsFiles(dir))
         {
-            var suffix = Path.GetFileName(sub)["Textures".Length..].TrimStart('_');
             bool same = string.Equals(suffix, variant, StringComparison.OrdinalIgnoreCase);
-            foreach (var dds in Directory.EnumerateFiles(sub, "*.dds"))
-            {
-                var (gamePath, hash) = ComputeHashWithRoot(dds, modRoot);
-                if (hash == 0) continue;
-                localHashes.Add(hash);
-                var stem = Path.GetFileNameWithoutExtension(dds);
-                if (!byStem.TryGetValue(stem, out var had) || (same && !had.SameVariant))
-                    byStem[stem] = (gamePath, same);
-            }
+            var (gamePath, hash) = ComputeHashWithRoot(dds, modRoot);
+            if (hash == 0) continue;
+            localHashes.Add(hash);
+            var stem = Path.GetFileNameWithoutExtension(dds);
+            if (!byStem.TryGetValue(stem, out var had) || (same && !had.SameVariant))
+                byStem[stem] = (gamePath, same);
         }
 
         int changed = 0;
