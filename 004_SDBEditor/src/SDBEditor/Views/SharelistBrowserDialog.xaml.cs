@@ -446,10 +446,12 @@ namespace SDBEditor.Views
                     var metadata = SharelistManager.GetFileMetadata(filePath);
                     metadata.Title = title;
                     metadata.Description = description;
-                    var tempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(filePath));
+                    // A folder of its own keeps the file name (the row's file name) and never meets the picked file.
+                    var tempDir = Directory.CreateTempSubdirectory("sharelist").FullName;
+                    var tempFile = System.IO.Path.Combine(tempDir, System.IO.Path.GetFileName(filePath));
                     await SharelistManager.ExportToFileAsync(tempFile, metadata, SharelistManager.ReadEntries(filePath));
                     var (id, message) = await _dbService.UploadSharelistAsync(tempFile, forceAnonymous: forceAnonymous);
-                    try { System.IO.File.Delete(tempFile); } catch { }
+                    try { Directory.Delete(tempDir, true); } catch { }
 
                     ShowLoading(false);
 
