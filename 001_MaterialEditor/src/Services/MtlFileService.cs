@@ -224,13 +224,13 @@ public class MtlFileService
             case MtlPropertyType.Float:
                 BitConverter.TryWriteBytes(buf, p.Value is float fv ? fv : Convert.ToSingle(p.Value ?? 0f));
                 break;
-            case MtlPropertyType.Vec2 or MtlPropertyType.Vec3 or MtlPropertyType.Vec4 when size >= 8:
+            case MtlPropertyType.Vec2 or MtlPropertyType.Vec3 or MtlPropertyType.Vec4:
                 var arr = p.Value as float[] ?? Array.Empty<float>();
                 for (int k = 0; k < size / 4 && k < arr.Length; k++)
                     BitConverter.TryWriteBytes(buf.AsSpan(k * 4), arr[k]);
                 break;
             default:
-                int iv = p.Value switch { int i => i, bool b => b ? 1 : 0, byte by => by, float fl => fl != 0 ? 1 : 0, float[] a => a.Length > 0 && a[0] != 0 ? 1 : 0, null => 0, var o => Convert.ToInt32(o) };
+                int iv = p.Value switch { int i => i, bool b => b ? 1 : 0, byte by => by, float fl => fl != 0 ? 1 : 0, null => 0, var o => Convert.ToInt32(o) };
                 BitConverter.TryWriteBytes(buf, iv);
                 break;
         }
