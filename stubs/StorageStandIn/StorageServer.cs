@@ -60,7 +60,6 @@ public sealed class StorageServer : IDisposable
                     res.OutputStream.Write(bytes);
                     return;
                 case "PUT":
-                case "POST":
                     if (_serviceKey.Length == 0 || ctx.Request.Headers["Authorization"] != $"Bearer {_serviceKey}")
                     {
                         res.StatusCode = 401;

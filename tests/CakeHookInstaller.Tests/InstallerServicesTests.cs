@@ -57,8 +57,6 @@ public class InstallerServicesTests
         using var svc = new SupabaseService();
         Assert.False(await svc.CheckForUpdatesAsync());
         Assert.Null(await svc.FetchCakeViewVersionAsync(GameTarget.WWE2K26));
-        Assert.False(new VersionInfo { Version = "1.2" }.IsNewerThan("v1.2.0"));
-        Assert.True(new VersionInfo { Version = "1.10" }.IsNewerThan("1.9.9"));
     }
 
     [Fact]

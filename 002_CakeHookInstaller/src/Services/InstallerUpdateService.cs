@@ -44,29 +44,8 @@ public class InstallerUpdateService : IDisposable
     /// <summary>Downloads the package to a temporary file; null on failure.</summary>
     public async Task<string?> DownloadUpdateAsync(IProgress<(long downloaded, long total)>? progress = null)
     {
-        try
-        {
-            using var response = await _httpClient.GetAsync(SupabaseConfig.InstallerDownloadUrl, HttpCompletionOption.ResponseHeadersRead);
-            response.EnsureSuccessStatusCode();
-            long total = response.Content.Headers.ContentLength ?? -1;
-            var tempPath = Path.Combine(Path.GetTempPath(), $"installer_{Guid.NewGuid()}.zip");
-            await using var source = await response.Content.ReadAsStreamAsync();
-            await using var target = File.Create(tempPath);
-            var buffer = new byte[8192];
-            long read = 0;
-            int n;
-            while ((n = await source.ReadAsync(buffer)) > 0)
-            {
-                await target.WriteAsync(buffer.AsMemory(0, n));
-                read += n;
-                progress?.Report((read, total));
-            }
-            return tempPath;
-        }
-        catch
-        {
-            return null;
-        }
+        using var storage = new SupabaseService();
+        return await storage.DownloadFileAsync(SupabaseConfig.InstallerDownloadUrl, "installer", progress);
     }
 
     /// <summary>
@@ -83,22 +62,11 @@ public class InstallerUpdateService : IDisposable
             var staging = Path.Combine(Path.GetTempPath(), $"installer_update_{Guid.NewGuid():N}");
             ZipFile.ExtractToDirectory(packagePath, staging);
             int pid = Environment.ProcessId;
-            ProcessStartInfo psi;
-            if (OperatingSystem.IsWindows())
-            {
-                var script = Path.Combine(staging, "apply_update.cmd");
-                File.WriteAllText(script,
-                    $"@echo off\r\n:wait\r\ntasklist /FI \"PID eq {pid}\" | find \"{pid}\" >nul && (timeout /t 1 >nul & goto wait)\r\n" +
-                    $"xcopy /E /Y /Q \"{staging}\\*\" \"{appDir}\\\" >nul\r\nstart \"\" \"{exe}\"\r\n");
-                psi = new ProcessStartInfo("cmd.exe", $"/c \"{script}\"") { CreateNoWindow = true, UseShellExecute = false };
-            }
-            else
-            {
-                var script = Path.Combine(staging, "apply_update.sh");
-                File.WriteAllText(script,
-                    $"while kill -0 {pid} 2>/dev/null; do sleep 1; done\ncp -R \"{staging}/.\" \"{appDir}/\"\n\"{exe}\" &\n");
-                psi = new ProcessStartInfo("/bin/sh", $"\"{script}\"") { UseShellExecute = false };
-            }
+            var script = Path.Combine(staging, "apply_update.cmd");
+            File.WriteAllText(script,
+                $"@echo off\r\n:wait\r\ntasklist /FI \"PID eq {pid}\" | find \"{pid}\" >nul && (timeout /t 1 >nul & goto wait)\r\n" +
+                $"xcopy /E /Y /Q \"{staging}\\*\" \"{appDir}\\\" >nul\r\nstart \"\" \"{exe}\"\r\n");
+            var psi = new ProcessStartInfo("cmd.exe", $"/c \"{script}\"") { CreateNoWindow = true, UseShellExecute = false };
             return Process.Start(psi) != null;
         }
         catch

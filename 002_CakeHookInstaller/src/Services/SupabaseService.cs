@@ -124,7 +124,7 @@ public class SupabaseService : IDisposable
         return await DownloadFileAsync(url, prefix, progress);
     }
 
-    private async Task<string?> DownloadFileAsync(string url, string prefix, IProgress<(long current, long total)>? progress = null)
+    internal async Task<string?> DownloadFileAsync(string url, string prefix, IProgress<(long current, long total)>? progress = null)
     {
         try
         {
