@@ -228,10 +228,9 @@ namespace Supabase.Postgrest.Attributes
     }
 
     [AttributeUsage(AttributeTargets.Property)]
-    public class PrimaryKeyAttribute(string columnName, bool shouldInsert = false) : Attribute
+    public class PrimaryKeyAttribute(string columnName) : Attribute
     {
         public string ColumnName { get; } = columnName;
-        public bool ShouldInsert { get; } = shouldInsert;
     }
 }
 

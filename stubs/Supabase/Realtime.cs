@@ -13,7 +13,7 @@ namespace Supabase.Realtime
 
         internal RealtimeClient(MemoryDatabase db) => _db = db;
 
-        public IRealtimeChannel Channel(string name) => new Channel.RealtimeChannel(_db, name);
+        public IRealtimeChannel Channel(string name) => new Channel.RealtimeChannel(_db);
     }
 }
 
@@ -38,13 +38,10 @@ namespace Supabase.Realtime.Channel
         private readonly List<PostgresChangesOptions> _options = new();
         private readonly List<(PostgresChangesOptions.ListenType Type, PostgresChangesHandler Handler)> _handlers = new();
 
-        internal RealtimeChannel(MemoryDatabase db, string topic)
+        internal RealtimeChannel(MemoryDatabase db)
         {
             _db = db;
-            Topic = topic;
         }
-
-        public string Topic { get; }
 
         public void Register(PostgresChangesOptions options) => _options.Add(options);
 
@@ -86,17 +83,13 @@ namespace Supabase.Realtime.PostgresChanges
         public PostgresChangesOptions(string schema, string table, ListenType eventType = ListenType.All,
             string? filter = null, Dictionary<string, string>? parameters = null)
         {
-            Schema = schema;
             Table = table;
             Event = eventType;
-            Filter = filter;
             Parameters = parameters;
         }
 
-        public string Schema { get; }
         public string Table { get; }
         public ListenType Event { get; }
-        public string? Filter { get; }
         public Dictionary<string, string>? Parameters { get; }
     }
 

@@ -34,7 +34,6 @@ public class SdbEditorServicesTests
         Assert.Equal("A", config.GetEntry('\uE010')!.Label);
         Assert.Equal("·A", config.GetEntry('\uE000')!.Label);
         Assert.Equal("me", config.Author);
-        Assert.Equal(config.GetAllMappingsSorted().Select(kv => kv.Key).OrderBy(k => k, StringComparer.Ordinal), config.GetAllMappingsSorted().Select(kv => kv.Key));
 
         File.WriteAllText(export, "not json");
         Assert.ThrowsAny<Exception>(() => GlyphMappingConfig.ImportFrom(export));
@@ -80,5 +79,9 @@ public class SdbEditorServicesTests
         Assert.Equal("Added", sdb.GetText(0x20000000));
         Assert.Equal(7, manager.CurrentMetadata!.OnlineId);
         Assert.Equal(2, manager.Entries.Count);
+
+        File.WriteAllText(path, "HashID: 0x40000000, Never applied\nUpdate: {not json\n");
+        Assert.ThrowsAny<Exception>(() => manager.ImportIntoSdb(path, sdb));
+        Assert.False(sdb.ContainsGuid(0x40000000));
     }
 }

@@ -79,8 +79,7 @@ namespace SDBEditor
         private void New_Click(object sender, RoutedEventArgs e)
         {
             if (!ConfirmDiscard()) return;
-            var wwe2k26 = MessageBox.Show(this, "Use the WWE2K26 string format?", "New SDB", MessageBoxButton.YesNo) == MessageBoxResult.Yes;
-            _sdb = SdbCrypto.Create(wwe2k26 ? SdbFormat.WWE2K26 : SdbFormat.Legacy);
+            _sdb = SdbCrypto.Create(AskFormat("New SDB"));
             _path = null;
             _dirty = false;
             Refresh();
@@ -132,8 +131,14 @@ namespace SDBEditor
             }
         }
 
+        /// <summary>Asks which string format mangling uses: WWE2K26 or Legacy.</summary>
+        private SdbFormat AskFormat(string caption) =>
+            MessageBox.Show(this, "Use the WWE2K26 string format?", caption, MessageBoxButton.YesNo) == MessageBoxResult.Yes ? SdbFormat.WWE2K26 : SdbFormat.Legacy;
+
         private void ToggleMangle_Click(object sender, RoutedEventArgs e)
         {
+            // A plain file carries no format of its own (SdbLib detects it only on mangled files).
+            if (!_sdb.IsMangled) _sdb.Format = AskFormat("Mangle");
             _sdb.IsMangled = !_sdb.IsMangled;
             Changed(_sdb.IsMangled ? "The file will be saved mangled." : "The file will be saved as plain text.");
         }
@@ -248,8 +253,15 @@ namespace SDBEditor
 
         private void ImportSharelist(string path)
         {
-            var (added, updated) = SharelistManager.Instance.ImportIntoSdb(path, _sdb);
-            Changed($"Sharelist imported: {added} added, {updated} updated.");
+            try
+            {
+                var (added, updated) = SharelistManager.Instance.ImportIntoSdb(path, _sdb);
+                Changed($"Sharelist imported: {added} added, {updated} updated.");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, $"Could not import the sharelist: {ex.Message}", "Import Sharelist", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void OnlineSharelists_Click(object sender, RoutedEventArgs e)

@@ -124,11 +124,13 @@ namespace SDBEditor.Handlers
 
         /// <summary>
         /// Imports a .sharesdb into an SDB: entries whose GUID the SDB has take the sharelist's text,
-        /// the others are added. The file's entries and metadata become the current sharelist.
+        /// the others are added. The file's entries and metadata become the current sharelist. The
+        /// whole file is read first, so a file that does not read changes nothing.
         /// </summary>
         public (int added, int updated) ImportIntoSdb(string filePath, SdbLib.SdbFile sdb)
         {
             var entries = ReadEntries(filePath);
+            var metadata = GetFileMetadata(filePath);
             int added = 0, updated = 0;
             foreach (var e in entries)
             {
@@ -137,7 +139,7 @@ namespace SDBEditor.Handlers
             }
             Entries.Clear();
             Entries.AddRange(entries);
-            CurrentMetadata = GetFileMetadata(filePath);
+            CurrentMetadata = metadata;
             return (added, updated);
         }
 

@@ -28,7 +28,6 @@ namespace SDBEditor.Helpers
                 : isAuthenticated || string.IsNullOrEmpty(secretKey)
                     ? $"Uploaded as sharelist {id}."
                     : $"Uploaded as sharelist {id}.\n\nYour secret key (needed to update or delete it; it is also kept on this computer):\n{secretKey}";
-            if (!isAuthenticated && !string.IsNullOrEmpty(secretKey)) Clipboard.SetText(secretKey);
             new ThemedMessageDialog("Upload Complete", message) { Owner = owner }.ShowDialog();
         }
 
