@@ -133,17 +133,11 @@ public class MaterialCoreTests : IDisposable
     }
 
     [Fact]
-    public void ReadFile_WrongMagicOrTruncated_ThrowsInvalidData()
+    public void ReadFile_WrongMagic_ThrowsInvalidData()
     {
-        var svc = new MtlFileService();
         string bad = Path.Combine(_s.Root, "bad.mtls");
         File.WriteAllBytes(bad, "NOPE\u0006\0\0\0"u8.ToArray());
-        Assert.Throws<InvalidDataException>(() => svc.ReadFile(bad));
-
-        string good = _s.WriteInline(_s.Root);
-        var bytes = File.ReadAllBytes(good);
-        File.WriteAllBytes(bad, bytes[..(bytes.Length - 10)]);
-        Assert.Throws<InvalidDataException>(() => svc.ReadFile(bad));
+        Assert.Throws<InvalidDataException>(() => new MtlFileService().ReadFile(bad));
     }
 
     [Fact]

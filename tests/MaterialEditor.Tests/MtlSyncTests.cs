@@ -61,6 +61,19 @@ public class MtlSyncTests : IDisposable
     }
 
     [Fact]
+    public void SyncFile_KeepsASlotsLinkToAnotherMaterialsFolder()
+    {
+        var file = Samples.File();
+        file.TocEntryHashes[0] = TextureRefService.ComputeFnv1aLower("Characters/Foo/Materials_Alt/Body.jmtl");
+        file.SyncTocHashesToMaterials();
+        string path = _s.WriteDual(_s.CharDir, "foo.mtls", file);
+        File.Copy(Path.Combine(_s.CharDir, "Materials", "Body.jmtl"), Path.Combine(Dir("mod", "Characters", "Foo", "Materials_Alt"), "Body.jmtl"));
+
+        Assert.Equal(0, Run(null, path).Code);
+        Assert.Equal(file.TocEntryHashes[0], new MtlFileService().ReadFile(path).TocEntryHashes[0]);
+    }
+
+    [Fact]
     public void MissingInput_ExitsWith2()
     {
         Assert.Equal(2, Run(null, Path.Combine(_s.Root, "missing.mtls")).Code);
@@ -90,6 +103,15 @@ public class MtlSyncTests : IDisposable
         var baked = new MtlFileService().ReadFile(target);
         Assert.Equal(TextureRefService.ComputeFnv1aLower("Arena/Ring/Materials/Body.jmtl"), baked.TocEntryHashes[0]);
         Assert.Equal(0xABCD000000000001UL, baked.TocEntryHashes[1]);
+
+        // An inline file (no companion folder) is baked in place and stays inline.
+        string inline = _s.WriteInline(Dir("mod", "Arena", "Inline"));
+        Assert.Equal(0, Run(null, "--bake", db, inline, "--report", report).Code);
+        var inlineBaked = new MtlFileService().ReadFile(inline);
+        Assert.Equal(("yCh_standardPBR", 9), (inlineBaked.Materials[0].Shader, inlineBaked.Materials[0].Properties.Count));
+        Assert.Equal(TextureRefService.ComputeFnv1aLower("Arena/Inline/Materials/Body.jmtl"), inlineBaked.TocEntryHashes[0]);
+        Assert.Equal(0xABCD000000000001UL, inlineBaked.TocEntryHashes[1]);
+        Assert.Contains(File.ReadAllLines(report), l => l.StartsWith("Arena/Inline/foo.mtls\tBody\tTOC\t"));
     }
 
     [Fact]

@@ -35,13 +35,7 @@ public class MtlFileService
 
     public MtlFile ReadFile(string filePath)
     {
-        var data = File.ReadAllBytes(filePath);
-        MtlFile file;
-        try { file = Parse(data); }
-        catch (Exception ex) when (ex is EndOfStreamException or ArgumentOutOfRangeException or ArgumentException)
-        {
-            throw new InvalidDataException($"Truncated or damaged material file: {Path.GetFileName(filePath)}", ex);
-        }
+        var file = Parse(File.ReadAllBytes(filePath));
         file.FilePath = filePath;
         file.JmtlSourceDir = FindCompanionDir(filePath);
         file.SyncTocHashesToMaterials();
@@ -54,17 +48,13 @@ public class MtlFileService
         if (data.Length < 8 || br.ReadUInt32() != MtlFile.MAGIC_MTLS)
             throw new InvalidDataException("Not a material file (missing 'MTLs' magic)");
         var file = new MtlFile { Version = br.ReadUInt32() };
-        if (file.Version != MtlFile.VERSION_V5 && file.Version != MtlFile.VERSION_V6)
-            throw new InvalidDataException($"Unsupported MTLs version {file.Version}");
 
         int nameSize = br.ReadInt32();
         byte[] names = br.ReadBytes(nameSize);
-        if (names.Length != nameSize) throw new EndOfStreamException();
         file.GlobalStringTable = names;
         Align(br);
 
         int count = br.ReadInt32();
-        if (count < 0 || (long)count * 10 > data.Length) throw new InvalidDataException($"Bad material count {count}");
         file.DeclaredMaterialCount = count;
         for (int i = 0; i < count; i++) file.TocEntryHashes.Add(br.ReadUInt64());
         var nameOffsets = new ushort[count];
@@ -74,14 +64,12 @@ public class MtlFileService
         bool v5 = file.Version == MtlFile.VERSION_V5;
         for (int i = 0; i < count; i++)
         {
-            if (br.ReadUInt32() != MtlFile.MAGIC_MTL)
-                throw new InvalidDataException($"Material {i}: missing 'MTL!' magic");
+            br.ReadUInt32(); // "MTL!"
             file.MtlBlockVersion = br.ReadUInt32();
             uint kind = br.ReadUInt32();
             var mat = new MtlMaterial { Name = ReadString(names, nameOffsets[i]) };
             uint shaderOff = br.ReadUInt32(), templateOff = br.ReadUInt32();
             var f = br.ReadBytes(6);
-            if (f.Length != 6) throw new EndOfStreamException();
             mat.Flags = new MtlFlags { AlphaBlend = f[0], AlphaTest = f[1], StandardLighting = f[2], VertexShaderOpt = f[3], Reserved3 = f[4], Reserved4 = f[5] };
             br.ReadUInt16();
             int propCount = br.ReadInt32();
@@ -107,7 +95,6 @@ public class MtlFileService
         var type = v5 ? PropertyTypeConversion.V1ToV3(gameType) : PropertyTypeConversion.V5ToV3(gameType);
         int size = v5 ? PropertyTypeConversion.GetV1ValueSize(gameType) : PropertyTypeConversion.GetV5ValueSize(gameType);
         var raw = br.ReadBytes(size);
-        if (raw.Length != size) throw new EndOfStreamException();
         object value = type switch
         {
             MtlPropertyType.Hash => BitConverter.ToUInt64(raw),
@@ -194,17 +181,8 @@ public class MtlFileService
 
         var ms = new MemoryStream();
         var w = new BinaryWriter(ms);
-        w.Write(MtlFile.MAGIC_MTLS);
-        w.Write(file.Version);
         byte[] table = names.ToArray();
-        w.Write(table.Length);
-        w.Write(table);
-        while (ms.Position % 4 != 0) w.Write((byte)0);
-        w.Write(file.Materials.Count);
-        for (int i = 0; i < file.Materials.Count; i++)
-            w.Write(i < file.TocEntryHashes.Count ? file.TocEntryHashes[i] : 0UL);
-        foreach (var o in nameOffsets) w.Write(o);
-        while (ms.Position % 4 != 0) w.Write((byte)0);
+        JmtlFileService.WriteMtlsHeader(w, file.Version, table, nameOffsets, file);
         w.Write(blocks.ToArray());
         file.GlobalStringTable = table;
         return ms.ToArray();

@@ -824,8 +824,6 @@ public static int ImportTocHashesFrom(MtlFile file, string referenceMtlsPath)
         {
             using var ms = new MemoryStream();
             using var bw = new BinaryWriter(ms);
-            bw.Write(0x734C544Du); // "MTLs"
-            bw.Write(0x06u);
 
             // Name table: NUL-terminated slot names, recording each name's offset.
             using var names = new MemoryStream();
@@ -841,6 +839,32 @@ public static int ImportTocHashesFrom(MtlFile file, string referenceMtlsPath)
                 names.WriteByte(0);
             }
             byte[] nameBlob = names.ToArray();
+            WriteMtlsHeader(bw, 0x06u, nameBlob, nameOffsets, file);
+
+            // One empty "MTL!" record per material.
+            foreach (var m in file.Materials)
+            {
+                // Each record is the 4-byte "MTL!" magic, 4, 1 and 24 zero bytes, so every
+                // material adds exactly 36 bytes and a reader can step through the records by that
+                // fixed size.
+                bw.Write(0x214C544Du); // "MTL!"
+                bw.Write(4u);
+                bw.Write(1u);
+                bw.Write(new byte[24]);
+            }
+
+            File.WriteAllBytes(path, ms.ToArray());
+        }
+
+        /// <summary>
+        /// The head of a .mtls: magic, version, the name table, one TOC hash and one name offset per
+        /// slot, each part padded to 4 bytes. MtlFileService writes its inline files' head with it too.
+        /// </summary>
+        internal static void WriteMtlsHeader(BinaryWriter bw, uint version, byte[] nameBlob, List<ushort> nameOffsets, MtlFile file)
+        {
+            var ms = bw.BaseStream;
+            bw.Write(0x734C544Du); // "MTLs"
+            bw.Write(version);
             bw.Write(nameBlob.Length);
             bw.Write(nameBlob);
             while (ms.Position % 4 != 0) bw.Write((byte)0);
@@ -858,20 +882,6 @@ public static int ImportTocHashesFrom(MtlFile file, string referenceMtlsPath)
             foreach (var u in nameOffsets)
                 bw.Write(u);
             while (ms.Position % 4 != 0) bw.Write((byte)0);
-
-            // One empty "MTL!" record per material.
-            foreach (var m in file.Materials)
-            {
-                // Each record is the 4-byte "MTL!" magic, 4, 1 and 24 zero bytes, so every
-                // material adds exactly 36 bytes and a reader can step through the records by that
-                // fixed size.
-                bw.Write(0x214C544Du); // "MTL!"
-                bw.Write(4u);
-                bw.Write(1u);
-                bw.Write(new byte[24]);
-            }
-
-            File.WriteAllBytes(path, ms.ToArray());
         }
         #endregion
     }

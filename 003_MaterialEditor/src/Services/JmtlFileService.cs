@@ -81,8 +81,9 @@ namespace MaterialEditor.Services
                 if (string.IsNullOrEmpty(m.Shader) && m.Properties.Count == 0 && d.TryGetValue(m.Name, out var j))
                 {
                     // The slot's spelling of the name is kept, since lookup ignores case and the
-                    // file name may differ in casing.
+                    // file name may differ in casing; so is its link to a .jmtl.
                     j.Name = m.Name;
+                    j.LinkedJmtlPath = m.LinkedJmtlPath;
                     manifest.Materials[i] = j;
                 }
             }
@@ -130,6 +131,7 @@ namespace MaterialEditor.Services
                     if (jmtlByName.TryGetValue(mtlSlot.Name, out var j))
                     {
                         j.Name = mtlSlot.Name;
+                        j.LinkedJmtlPath = mtlSlot.LinkedJmtlPath;
                         manifest.Materials[i] = j;
                         replaced++;
                     }
@@ -161,6 +163,7 @@ namespace MaterialEditor.Services
                 if (jmtlByName.TryGetValue(mtlSlot.Name, out var jmtl))
                 {
                     jmtl.Name = mtlSlot.Name;
+                    jmtl.LinkedJmtlPath = mtlSlot.LinkedJmtlPath;
                     newMaterials.Add(jmtl);
                     kept++;
                 }
