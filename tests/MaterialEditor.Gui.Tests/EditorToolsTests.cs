@@ -33,26 +33,9 @@ public class EditorToolsTests(GuiSession gui) : IDisposable
         _files.Inline(_files.Dir("scan", "sub"), "two.mtls", "Arm");
         vm.OpenFolderForScanRequested += () => Task.FromResult<string?>(scanDir);
         await vm.ScanFolderCommand.ExecuteAsync(null);
-        Assert.StartsWith("Scanned 2 material files", vm.StatusMessage);
         var reloaded = new ShaderDatabaseService(new MtlFileService());
         Assert.True(reloaded.LoadDatabase());
         Assert.NotNull(reloaded.Database.GetSchema("yCh_gear", "Normal"));
-    });
-
-    [Fact]
-    public Task ScanFolder_WithNoMaterialFiles_SaysSoAndScansNothing() => gui.Run(async () =>
-    {
-        string empty = _files.Dir("empty");
-        File.WriteAllText(Path.Combine(empty, "readme.txt"), "no materials here");
-        var vm = new MainWindowViewModel();
-        int schemas = vm.DbService.Database.Schemas.Count;
-        string? shown = null;
-        vm.ShowMessageRequested += (_, text) => { shown = text; return Task.CompletedTask; };
-        vm.OpenFolderForScanRequested += () => Task.FromResult<string?>(empty);
-
-        await vm.ScanFolderCommand.ExecuteAsync(null);
-        Assert.Equal($"No material files in {empty}", shown);
-        Assert.Equal(schemas, vm.DbService.Database.Schemas.Count);
     });
 
     [Fact]
@@ -100,7 +83,12 @@ public class EditorToolsTests(GuiSession gui) : IDisposable
         mode = MdlImportMode.GenerateNew;
         await vm.ImportMeshesFromMdlPathAsync(Model("Torso", "Legs"));
         Assert.Equal(new[] { "Torso", "Legs" }, vm.Materials.Select(m => m.Name));
-        Assert.Null(vm.CurrentFilePath);
+        string generated = Path.Combine(_files.Root, "generated.mtls");
+        File.WriteAllBytes(generated, Array.Empty<byte>());
+        vm.SaveFileRequested += name => gui.File(generated);
+        await vm.SaveFileCommand.ExecuteAsync(null);
+        Assert.Equal(new[] { "Torso", "Legs" }, new MtlFileService().ReadFile(generated).Materials.Select(m => m.Name));
+        Assert.Equal(2, new MtlFileService().ReadFile(Path.Combine(_files.Root, "foo.mtls")).Materials.Count);
 
         mode = MdlImportMode.Cancel;
         await vm.ImportMeshesFromMdlPathAsync(Model("Cape"));

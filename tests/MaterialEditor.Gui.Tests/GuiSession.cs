@@ -35,12 +35,6 @@ public sealed class GuiSession : IDisposable
         return await _host.StorageProvider.TryGetFileFromPathAsync(path);
     }
 
-    public async Task<IStorageFolder?> Folder(string path)
-    {
-        _host ??= new Window();
-        return await _host.StorageProvider.TryGetFolderFromPathAsync(path);
-    }
-
     public void Dispose()
     {
         _session.Dispose();

@@ -32,7 +32,11 @@ public class MainWindowTests(GuiSession gui) : IDisposable
         var rows = materials.GetRealizedContainers().SelectMany(c => c.GetLogicalDescendants()).OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains("Body", rows);
         Assert.Contains("yCh_gear", rows);
-        Assert.Equal(3, window.FindControl<ListBox>("PropertyList")!.ItemCount);
+        var properties = window.FindControl<ListBox>("PropertyList")!;
+        Assert.Equal(3, properties.ItemCount);
+        var browsable = properties.GetRealizedContainers().SelectMany(c => c.GetLogicalDescendants()).OfType<Button>()
+            .Where(b => b.IsVisible).Select(b => ((PropertyViewModel)b.Tag!).Name);
+        Assert.Equal("colorMap@ref", Assert.Single(browsable));
         Assert.Equal(7, window.FindControl<ComboBox>("GameTargetBox")!.ItemCount);
         Assert.NotEmpty(window.GetLogicalDescendants().OfType<Menu>());
         Assert.StartsWith("Opened foo.mtls", vm.StatusMessage);
@@ -72,7 +76,9 @@ public class MainWindowTests(GuiSession gui) : IDisposable
         await vm.LoadFileFromPathAsync(bad);
         Assert.StartsWith("Could not open notes.mtls", shown);
         Assert.Equal(2, vm.Materials.Count);
-        Assert.Equal(Path.Combine(_files.Root, "foo.mtls"), vm.CurrentFilePath);
+        vm.Materials[0].PropertyViewModels.Single(p => p.Name == "exposure").ValueString = "3";
+        await vm.SaveFileCommand.ExecuteAsync(null);
+        Assert.Equal(3f, new MtlFileService().ReadFile(Path.Combine(_files.Root, "foo.mtls")).Materials[0].Properties.Single(p => p.Name == "exposure").Value);
     });
 
     [Fact]
@@ -90,13 +96,21 @@ public class MainWindowTests(GuiSession gui) : IDisposable
         Assert.Equal(2.5f, new MtlFileService().ReadFile(path).Materials[0].Properties.Single(p => p.Name == "exposure").Value);
 
         vm.IsDualFormat = true;
-        string dual = Path.Combine(_files.Dir("dual"), "dual.mtls");
-        vm.SaveFileRequested += name => gui.File(Touch(dual));
+        string next = Path.Combine(_files.Dir("dual"), "dual.mtls");
+        vm.SaveFileRequested += name => gui.File(Touch(next));
         await vm.SaveFileAsCommand.ExecuteAsync(null);
-        Assert.True(File.Exists(Path.Combine(_files.Root, "dual", "Materials", "Body.jmtl")));
-        var stub = new MtlFileService().ReadFile(dual);
-        Assert.Empty(stub.Materials[0].Properties);
-        Assert.Equal(dual, vm.CurrentFilePath);
+        string bodyJmtl = Path.Combine(_files.Root, "dual", "Materials", "Body.jmtl");
+        Assert.True(File.Exists(bodyJmtl));
+        Assert.Empty(new MtlFileService().ReadFile(next).Materials[0].Properties);
+
+        // Save As of the dual file to another folder writes the Materials folder beside it and leaves the old one.
+        var before = File.ReadAllBytes(bodyJmtl);
+        vm.Materials[0].PropertyViewModels.Single(p => p.Name == "exposure").ValueString = "4";
+        next = Path.Combine(_files.Dir("copy"), "copy.mtls");
+        await vm.SaveFileAsCommand.ExecuteAsync(null);
+        Assert.Equal(before, File.ReadAllBytes(bodyJmtl));
+        await vm.LoadFileFromPathAsync(next);
+        Assert.Equal(4f, vm.Materials[0].Material.Properties.Single(p => p.Name == "exposure").Value);
     });
 
     private static string Touch(string path)
@@ -143,14 +157,18 @@ public class MainWindowTests(GuiSession gui) : IDisposable
     public Task Materials_AddModifyAndSuggestShader() => gui.Run(async () =>
     {
         var vm = new MainWindowViewModel();
-        await vm.LoadFileFromPathAsync(_files.Inline(_files.Root));
-        vm.ShowAddMaterialDialogRequested += () => Task.FromResult<(bool, string, string, string, Dictionary<string, string>?, ShaderPreset?)>((true, "L_Eye", "yCh_eye", "Normal", null, null));
+        string path = _files.Inline(_files.Root);
+        vm.DbService.ScanFile(path);
+        await vm.LoadFileFromPathAsync(path);
+        var textures = new Dictionary<string, string> { ["colorMap"] = "zed_cape_color" };
+        vm.ShowAddMaterialDialogRequested += () => Task.FromResult<(bool, string, string, string, Dictionary<string, string>?, ShaderPreset?)>((true, "Cape", "yCh_gear", "Normal", textures, null));
         MaterialViewModel? settingsFor = null;
         vm.ShowMaterialSettingsRequested += m => { settingsFor = m; return Task.CompletedTask; };
 
         await vm.AddMaterialCommand.ExecuteAsync(null);
         Assert.Equal(3, vm.Materials.Count);
-        Assert.Equal(("L_Eye", "yCh_eye"), (vm.SelectedMaterial!.Name, vm.SelectedMaterial.Shader));
+        Assert.Equal(("Cape", "yCh_gear"), (vm.SelectedMaterial!.Name, vm.SelectedMaterial.Shader));
+        Assert.Equal("zed_cape_color", vm.SelectedMaterial.Material.Properties.Single(p => p.Name == "colorMap").Value);
 
         vm.ModifyMaterialCommand.Execute(null);
         Assert.Same(vm.SelectedMaterial, settingsFor);

@@ -144,11 +144,11 @@ public class BoolToGridLengthConverter : IValueConverter
     }
 }
 
-/// <summary>True for a property name that names a texture (MainWindow's texture-name rule).</summary>
+/// <summary>True for a property name that names a texture, or its "@ref" (MainWindow's texture-name rule).</summary>
 public class IsTexturePropertyConverter : IValueConverter
 {
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        value is string name && MaterialEditor.Views.MainWindow.IsTextureProperty(name);
+        value is string name && MaterialEditor.Views.MainWindow.IsTextureProperty(name.EndsWith("@ref") ? name[..^4] : name);
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
         BindingNotification.UnsetValue;

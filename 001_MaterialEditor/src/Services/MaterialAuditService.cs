@@ -210,7 +210,7 @@ namespace MaterialEditor.Services
         /// <c>Textures/</c>). Catches cross-variant overrides where a JMTL in
         /// <c>Materials_Exalted/</c> references a file shipped in <c>Textures/</c>.
         /// </summary>
-        internal static IEnumerable<(string fullPath, string variantSuffix)> EnumerateLocalDdsFiles(string modelDir)
+        public static IEnumerable<(string fullPath, string variantSuffix)> EnumerateLocalDdsFiles(string modelDir)
         {
             // A missing or unreadable directory yields nothing, and the caller then treats every
             // reference as NoLocalMatch.

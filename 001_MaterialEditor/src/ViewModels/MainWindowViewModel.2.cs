@@ -23,17 +23,9 @@ namespace MaterialEditor.ViewModels
         {
             var folder = OpenFolderForScanRequested == null ? null : await OpenFolderForScanRequested();
             if (folder == null) return;
-            int count = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
-                .Count(f => Path.GetExtension(f).ToLowerInvariant() is ".mtl" or ".mtls");
-            if (count == 0)
-            {
-                StatusMessage = $"No material files in {folder}";
-                await Message("Scan folder", StatusMessage);
-                return;
-            }
             DbService.ScanDirectory(folder);
             DbService.SaveDatabase();
-            StatusMessage = $"Scanned {count} material files into the shader database ({DbService.Database.Schemas.Count} schemas)";
+            StatusMessage = $"Scanned {folder} into the shader database ({DbService.Database.Schemas.Count} schemas)";
         }
 
         [RelayCommand]

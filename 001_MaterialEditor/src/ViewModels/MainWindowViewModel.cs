@@ -54,8 +54,6 @@ namespace MaterialEditor.ViewModels
 
         public IReadOnlyList<GameTarget> GameTargets { get; } = Enum.GetValues<GameTarget>();
 
-        public string? CurrentFilePath => _filePath;
-
         [ObservableProperty] private MaterialViewModel? _selectedMaterial;
         [ObservableProperty] private PropertyViewModel? _selectedProperty;
         [ObservableProperty] private GameTarget _selectedGameTarget = GameTarget.WWE_2K26;
@@ -208,6 +206,8 @@ namespace MaterialEditor.ViewModels
                 }
                 else if (IsDualFormat)
                 {
+                    // Saved elsewhere, the .jmtl files go to the Materials folder beside the new file.
+                    if (path != _filePath) _file.JmtlSourceDir = null;
                     _jmtlService.WriteDirectory(_file, path);
                 }
                 else
@@ -234,7 +234,7 @@ namespace MaterialEditor.ViewModels
         private async Task AddMaterial()
         {
             if (ShowAddMaterialDialogRequested == null) return;
-            var (ok, name, shader, template, _, preset) = await ShowAddMaterialDialogRequested();
+            var (ok, name, shader, template, textures, preset) = await ShowAddMaterialDialogRequested();
             if (!ok) return;
             _file ??= new MtlFile { FilePath = "" };
             (_file.Version, _file.MtlBlockVersion) = GameFormatInfo.GetVersions(SelectedGameTarget);
@@ -242,7 +242,7 @@ namespace MaterialEditor.ViewModels
             _file.Materials.Add(material);
             _file.TocEntryHashes.Add(0);
             var vm = Wrap(material);
-            if (preset != null) vm.ApplyPreset(preset);
+            vm.ApplySettings(shader, template, false, false, textures, preset);
             Materials.Add(vm);
             SelectedMaterial = vm;
             HasUnsavedChanges = true;
@@ -325,7 +325,7 @@ namespace MaterialEditor.ViewModels
 
         /// <summary>
         /// With auto-sync on, sets the "@ref" companion of a texture-name property to the path hash
-        /// of the texture of that name in the file's Textures* folders.
+        /// of the texture of that name in the file's Textures* folders (and their 2d/ folders).
         /// </summary>
         public void SyncSingleTextureRef(MtlMaterial material, string propertyName)
         {
@@ -335,8 +335,8 @@ namespace MaterialEditor.ViewModels
             var modRoot = TextureRefService.AutoDetectModRoot(_filePath);
             var dir = Path.GetDirectoryName(Path.GetFullPath(_filePath));
             if (string.IsNullOrEmpty(name) || refProp == null || modRoot == null || dir == null) return;
-            var dds = Directory.EnumerateDirectories(dir, "Textures*")
-                .Select(d => Path.Combine(d, Path.GetFileNameWithoutExtension(name) + ".dds")).FirstOrDefault(File.Exists);
+            var dds = MaterialAuditService.EnumerateLocalDdsFiles(dir).Select(f => f.fullPath)
+                .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).Equals(Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase));
             if (dds == null) return;
             refProp.Value = TextureRefService.ComputeHashWithRoot(dds, modRoot).hash;
             HasUnsavedChanges = true;

@@ -112,7 +112,7 @@ namespace MaterialEditor.Views
                         "You have unsaved changes. Do you want to save before closing?",
                         ButtonEnum.YesNoCancel,
                         MsBox.Avalonia.Enums.Icon.Warning,
-                        WindowStartupLocation.CenterScreen)
+                        windowStartupLocation: WindowStartupLocation.CenterScreen)
                     .ShowAsync();
 
                 // The handler cancels first because it is async: the window decides whether to
