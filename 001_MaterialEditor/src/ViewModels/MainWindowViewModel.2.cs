@@ -101,7 +101,7 @@ namespace MaterialEditor.ViewModels
         {
             var folder = OpenFolderForScanRequested == null ? null : await OpenFolderForScanRequested();
             if (folder == null) return;
-            var root = await ModRootFor(folder);
+            var root = await ModRootFor(Path.Combine(folder, "_"));
             if (root == null) return;
             var output = SaveFileRequested == null ? null : await SaveFileRequested("textures.tdb");
             if (output == null) return;
@@ -154,9 +154,10 @@ namespace MaterialEditor.ViewModels
             StatusMessage = $"Loaded {templates.Count} templates into the shader database";
         }
 
-        private async Task<string?> ModRootFor(string folder)
+        /// <summary>The mod root above a path, or the folder the user picks when none is found; null when cancelled.</summary>
+        private async Task<string?> ModRootFor(string path)
         {
-            var root = TextureRefService.AutoDetectModRoot(Path.Combine(folder, "_"));
+            var root = TextureRefService.AutoDetectModRoot(path);
             if (root != null) return root;
             var picked = BrowseModRootRequested == null ? null : await BrowseModRootRequested();
             return picked?.Path.LocalPath;

@@ -356,13 +356,8 @@ namespace MaterialEditor.ViewModels
             var picked = BrowseTextureRequested == null ? null : await BrowseTextureRequested();
             if (picked == null) return false;
             string fullPath = picked.Path.LocalPath;
-            var root = TextureRefService.AutoDetectModRoot(fullPath) ?? (_filePath == null ? null : TextureRefService.AutoDetectModRoot(_filePath));
-            if (root == null)
-            {
-                var folder = BrowseModRootRequested == null ? null : await BrowseModRootRequested();
-                if (folder == null) return false;
-                root = folder.Path.LocalPath;
-            }
+            var root = TextureRefService.AutoDetectModRoot(fullPath) ?? await ModRootFor(_filePath ?? fullPath);
+            if (root == null) return false;
             var (gamePath, hash) = TextureRefService.ComputeHashWithRoot(fullPath, root);
             var chosen = ShowTexturePathDialogRequested == null ? null : await ShowTexturePathDialogRequested(fullPath, root, gamePath, hash);
             if (chosen is not var (textureName, finalHash, finalPath)) return false;
@@ -389,13 +384,8 @@ namespace MaterialEditor.ViewModels
             var picked = BrowseJmtlFileRequested == null ? null : await BrowseJmtlFileRequested(startDir);
             if (picked == null) return;
             string path = picked.Path.LocalPath;
-            var root = TextureRefService.AutoDetectModRoot(path);
-            if (root == null)
-            {
-                var folder = BrowseModRootRequested == null ? null : await BrowseModRootRequested();
-                if (folder == null) return;
-                root = folder.Path.LocalPath;
-            }
+            var root = await ModRootFor(path);
+            if (root == null) return;
             var (gamePath, hash) = TextureRefService.ComputeHashWithRoot(path, root);
             if (hash == 0)
             {
