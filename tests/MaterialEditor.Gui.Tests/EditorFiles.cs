@@ -55,17 +55,18 @@ public sealed class EditorFiles : IDisposable
         return path;
     }
 
-    /// <summary>A 4x4 DXT1 .dds with a valid header.</summary>
-    public string Dds(string dir, string name)
+    /// <summary>A 4x4 DXT1 .dds with a valid header, or a DX10 one of the given DXGI format.</summary>
+    public string Dds(string dir, string name, uint dxgi = 0)
     {
-        var data = new byte[128 + 8];
+        var data = new byte[128 + 20 + 16];
         BitConverter.TryWriteBytes(data.AsSpan(0), 0x20534444u);
         BitConverter.TryWriteBytes(data.AsSpan(4), 124u);
         BitConverter.TryWriteBytes(data.AsSpan(12), 4u);
         BitConverter.TryWriteBytes(data.AsSpan(16), 4u);
         BitConverter.TryWriteBytes(data.AsSpan(28), 1u);
         BitConverter.TryWriteBytes(data.AsSpan(76), 32u);
-        BitConverter.TryWriteBytes(data.AsSpan(84), 0x31545844u);
+        BitConverter.TryWriteBytes(data.AsSpan(84), dxgi == 0 ? 0x31545844u : 0x30315844u);
+        BitConverter.TryWriteBytes(data.AsSpan(128), dxgi);
         var path = Path.Combine(dir, name);
         System.IO.File.WriteAllBytes(path, data);
         return path;

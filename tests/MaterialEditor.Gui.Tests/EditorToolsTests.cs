@@ -112,7 +112,7 @@ public class EditorToolsTests(GuiSession gui) : IDisposable
     public Task BuildTdbAndTextureHashDb_FromAFolderOfDds() => gui.Run(async () =>
     {
         string textures = _files.Dir("mod", "Characters", "Foo", "Textures");
-        _files.Dds(textures, "skin_d.dds");
+        _files.Dds(textures, "skin_d.dds", dxgi: 99);
         _files.Dds(textures, "skin_n.dds");
         var vm = new MainWindowViewModel();
         vm.OpenFolderForScanRequested += () => Task.FromResult<string?>(textures);
@@ -124,7 +124,8 @@ public class EditorToolsTests(GuiSession gui) : IDisposable
         await vm.BuildTdbCommand.ExecuteAsync(null);
         var tdb = new TdbFileService().ReadFile(tdbPath);
         Assert.Equal(2, tdb.Entries.Count);
-        Assert.Contains(tdb.Entries, e => e.AssetGuid == TextureRefService.ComputeFnv1aLower("Characters/Foo/Textures/skin_d.tex"));
+        var skin = tdb.Entries.Single(e => e.AssetGuid == TextureRefService.ComputeFnv1aLower("Characters/Foo/Textures/skin_d.tex"));
+        Assert.Equal(("BC7", "sRGB"), (skin.FormatName, skin.ColorSpaceName));
 
         next = dbPath;
         vm.OpenFolderForScanRequested += () => Task.FromResult<string?>(Path.Combine(_files.Root, "mod"));
@@ -139,14 +140,14 @@ public class EditorToolsTests(GuiSession gui) : IDisposable
     {
         string json = Path.Combine(_files.Root, "templates.json");
         File.WriteAllText(json, """
-            [ { "shader": "yCh_gear", "type": "Normal", "template": "ShinyGear", "flag0": 1, "properties": { "exposure": { "float": 2.0 } } },
+            [ { "shader": "yCh_gear", "type": "Normal", "template": "ShinyGear", "flag0": 1, "properties": { "exposure": { "float": 2.0 }, "g_mask": { "uint": 3000000000 } } },
               { "shader": "yCh_skin", "type": "Normal", "template": "PaleSkin", "properties": { "g_specIntensity": { "float": 0.5 } } } ]
             """);
         var vm = new MainWindowViewModel();
         vm.OpenFileRequested += () => gui.File(json);
 
         await vm.LoadTemplatesCommand.ExecuteAsync(null);
-        Assert.Contains(vm.DbService.Database.Presets.Values, p => p.Name == "ShinyGear" && p.Properties.ContainsKey("exposure"));
+        Assert.Contains(vm.DbService.Database.Presets.Values, p => p.Name == "ShinyGear" && p.Properties.ContainsKey("exposure") && p.Properties.ContainsKey("g_mask"));
         Assert.Contains(vm.DbService.Database.Presets.Values, p => p.Name == "PaleSkin" && p.Shader == "yCh_skin");
         Assert.Equal("Loaded 2 templates into the shader database", vm.StatusMessage);
     });

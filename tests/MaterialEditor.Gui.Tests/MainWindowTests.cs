@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.LogicalTree;
+using System.Text.Json;
 using Avalonia.Threading;
 using MaterialEditor.Models;
 using MaterialEditor.Services;
@@ -128,8 +129,11 @@ public class MainWindowTests(GuiSession gui) : IDisposable
         await vm.LoadFileFromPathAsync(path);
         var body = vm.Materials[0];
         var colorMap = body.PropertyViewModels.Single(p => p.Name == "colorMap");
+        var changed = new List<string?>();
+        colorMap.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
         colorMap.ValueString = "skin_d";
+        Assert.Contains(nameof(PropertyViewModel.DisplayValue), changed);
         vm.SyncSingleTextureRef(body.Material, "colorMap");
         Assert.Equal(Fnv("Characters/Foo/Textures/skin_d.tex"), body.Material.Properties.Single(p => p.Name == "colorMap@ref").Value);
         vm.AutoSyncTextureRefs = false;
@@ -187,15 +191,30 @@ public class MainWindowTests(GuiSession gui) : IDisposable
         await vm.LoadFileFromPathAsync(_files.Inline(_files.Root));
         var body = vm.Materials[0];
         var missing = body.GetMissingPropertiesFromDefaults();
-        vm.ShowRepairDialogRequested += m => Task.FromResult<(bool, ShaderPreset?, bool)>((true, null, true));
+        (bool, ShaderPreset?, bool) repair = (true, null, true);
+        vm.ShowRepairDialogRequested += m => Task.FromResult(repair);
         await vm.RepairMaterialCommand.ExecuteAsync(null);
         Assert.All(missing, name => Assert.Contains(body.Material.Properties, p => p.Name == name));
         Assert.Empty(body.GetMissingPropertiesFromDefaults());
+
+        // A preset vector read from JSON may hold a null; it repairs as 0 in its place.
+        var tint = new PropertyDefault { Type = MtlPropertyType.Vec3, Value = JsonSerializer.SerializeToElement(new float?[] { 1f, null, 3f }) };
+        repair = (true, new ShaderPreset { Properties = { ["g_tint"] = tint } }, false);
+        await vm.RepairMaterialCommand.ExecuteAsync(null);
+        Assert.Equal(new[] { 1f, 0f, 3f }, body.Material.Properties.Single(p => p.Name == "g_tint").Value);
 
         vm.ShowSavePresetDialogRequested += (m, suggested) => Task.FromResult<string?>("My gear");
         await vm.SavePresetCommand.ExecuteAsync(null);
         Assert.Contains(vm.DbService.Database.Presets.Values, p => p.Name == "My gear" && p.Shader == "yCh_gear");
         Assert.True(File.Exists(Path.Combine(gui.WorkDir, "shader_database.json.gz")));
+
+        // Saved again under the same name after an edit, then once more after undoing it: the last save stands.
+        var exposure = body.PropertyViewModels.Single(p => p.Name == "exposure");
+        exposure.ValueString = "2.5";
+        await vm.SavePresetCommand.ExecuteAsync(null);
+        exposure.ValueString = "1.5";
+        await vm.SavePresetCommand.ExecuteAsync(null);
+        Assert.Equal(1.5f, vm.DbService.Database.Presets.Values.Single(p => p.Name == "My gear").Properties["exposure"].Value);
     });
 
     [Fact]

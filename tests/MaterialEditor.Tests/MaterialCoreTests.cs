@@ -1,3 +1,4 @@
+using System.Text.Json;
 using MaterialEditor.Models;
 using MaterialEditor.Services;
 using Xunit;
@@ -114,6 +115,37 @@ public class MaterialCoreTests : IDisposable
     }
 
     [Fact]
+    public void BuildJmtl_WritesValuesHeldAsJsonElementsOrSignedHashes()
+    {
+        // Preset and template values can reach the writer as JSON elements, and a hash as a signed long.
+        var svc = new JmtlFileService();
+        var hair = new MtlMaterial
+        {
+            Name = "Hair", Shader = "yCh_hair", TemplateType = "NewHair_ColorChanging",
+            Properties =
+            {
+                new() { Name = "hairType", Type = MtlPropertyType.Int, Value = JsonSerializer.SerializeToElement(2) },
+                new() { Name = "flowMap@ref", Type = MtlPropertyType.Hash, Value = -2L },
+                new() { Name = "g_mPixMsk@ref", Type = MtlPropertyType.Hash, Value = JsonSerializer.SerializeToElement(0x0102030405060708UL) },
+                new() { Name = "g_rootColor", Type = MtlPropertyType.Vec3, Value = JsonSerializer.SerializeToElement(new[] { 1f, 0f, 1f }) },
+            },
+        };
+        var pbr = Samples.Pbr("Body");
+        pbr.Properties.Single(p => p.Name == "glow").Value = JsonSerializer.SerializeToElement(new[] { 0.25f, 0.5f, 0.75f, 1f });
+
+        string hairPath = Path.Combine(_s.Root, "Hair.jmtl"), pbrPath = Path.Combine(_s.Root, "Body.jmtl");
+        File.WriteAllBytes(hairPath, svc.BuildJmtl(hair));
+        File.WriteAllBytes(pbrPath, svc.BuildJmtl(pbr));
+
+        var back = svc.ReadFile(hairPath).Properties.ToDictionary(p => p.Name, p => p.Value);
+        Assert.Equal(2, back["hairType"]);
+        Assert.Equal(0xFFFFFFFFFFFFFFFEUL, back["flowMap@ref"]);
+        Assert.Equal(0x0102030405060708UL, back["g_mPixMsk@ref"]);
+        Assert.Equal(new object[] { 1f, 0f, 1f }, new[] { back["g_rootColorR"], back["g_rootColorG"], back["g_rootColorB"] });
+        Assert.Equal(new[] { 0.25f, 0.5f, 0.75f, 1f }, svc.ReadFile(pbrPath).Properties.Single(p => p.Name == "glow").Value);
+    }
+
+    [Fact]
     public void HashDbs_LoadGoodLinesAndSkipBadOnes()
     {
         string tex = Path.Combine(_s.Root, "tex.tsv");
@@ -183,5 +215,31 @@ public class MaterialCoreTests : IDisposable
 
         var (shader, type) = ShaderMapping.MapShaderAndType("yCS_gear", "Normal", GameTarget.WWE_2K23, GameTarget.WWE_2K26, "L_Eyelash");
         Assert.Equal(("yCh_eye", "Eyelash"), (shader, type));
+        // A V5 target keeps V5 names: no caruncle split and no V6 template.
+        Assert.Equal(("yCS_head", "Caruncle"), ShaderMapping.MapShaderAndType("yCh_head", "Caruncle", GameTarget.WWE_2K26, GameTarget.WWE_2K23));
+        Assert.Equal(("yCS_hair", "Final"), ShaderMapping.MapShaderAndType("yCS_hair", "Final", GameTarget.WWE_2K22, GameTarget.WWE_2K23));
+    }
+
+    [Fact]
+    public void ShaderDatabase_ScanKeepsCommonalityAndSlotShadersThroughSaveAndLoad()
+    {
+        var head = Samples.Pbr("Head");
+        head.Properties.RemoveAll(p => p.Name == "exposure");
+        var strand = new MtlMaterial { Name = "HairStrand", Properties = { new() { Name = "g_fAlpha", Type = MtlPropertyType.Float, Value = 1f } } };
+        string mtls = _s.WriteInline(_s.Root, file: Samples.File(6, 4, Samples.Pbr("Body"), head, strand));
+        var db = new ShaderDatabaseService(new MtlFileService());
+        db.ScanFile(mtls);
+        string dbPath = Path.Combine(_s.Root, "db.json");
+        db.SaveDatabase(dbPath);
+
+        var loaded = new ShaderDatabaseService(new MtlFileService());
+        Assert.True(loaded.LoadDatabase(dbPath));
+        // exposure was seen on one of the two PBR materials: not common, and still not after loading.
+        Assert.False(loaded.GetPropertyPalette("yCh_standardPBR", "Normal").Single(p => p.Name == "exposure").IsCommon);
+        Assert.True(loaded.GetPropertyPalette("yCh_standardPBR", "Normal").Single(p => p.Name == "glow").IsCommon);
+        // The shaderless strand taught no slot mapping.
+        Assert.Equal("yCh_hair", loaded.SuggestShaderForSlot("HairBun").Shader);
+        var noSamples = JsonSerializer.Deserialize<PropertyDefault>(JsonSerializer.Serialize(new PropertyDefault { SampleCount = 0 }));
+        Assert.Equal(0, noSamples!.SampleCount);
     }
 }

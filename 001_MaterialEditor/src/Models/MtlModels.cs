@@ -61,8 +61,9 @@ public class MtlPropertyValue
             if (OriginalValue == null || Value == null) return true;
             if (Type == MtlPropertyType.String)
                 return !string.Equals(OriginalValue?.ToString(), Value?.ToString());
-            // Vector values are float arrays, so this compares references; an array replaced with
-            // equal contents still reads as modified.
+            // Vector values are float arrays and compare by their contents.
+            if (OriginalValue is float[] oa && Value is float[] va)
+                return !oa.SequenceEqual(va);
             return !Equals(OriginalValue, Value);
         }
     }

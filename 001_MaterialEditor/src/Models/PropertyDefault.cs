@@ -133,8 +133,8 @@ public class PropertyDefaultConverter : JsonConverter<PropertyDefault>
 
         if (value.ComputationMethod != null)
             writer.WriteString("ComputationMethod", value.ComputationMethod);
-        // A SampleCount of 0 is not written, and an omitted SampleCount reads back as 1.
-        if (value.SampleCount != 0)
+        // A SampleCount of 1 is not written, since an omitted SampleCount reads back as 1.
+        if (value.SampleCount != 1)
             writer.WriteNumber("SampleCount", value.SampleCount);
 
         writer.WriteEndObject();

@@ -108,7 +108,9 @@ public class ShaderDatabase
 
         bucketHashes.Add(hash);
         // Presets is keyed by Key, not by hash, so a preset whose Key already exists but whose
-        // content differs replaces the old entry while the old hash stays in the set.
+        // content differs replaces the old entry, and the old entry's hash leaves the set with it.
+        if (Presets.TryGetValue(preset.Key, out var replaced))
+            bucketHashes.Remove(replaced.GetContentHash());
         Presets[preset.Key] = preset;
 
         // Pathological-bucket monitor. Warn once per (key, threshold) so the UI

@@ -132,17 +132,18 @@ public static class ShaderMapping
     {
         // Same source and target return the input, skipping even the split table.
         if (source == target) return (shader, type);
+        // The split and type tables name V6 shaders and templates, so they apply only to a V6 target.
+        bool isV6Target = target is GameTarget.WWE_2K24 or GameTarget.WWE_2K25 or GameTarget.WWE_2K26;
 
         // Check for splits first (e.g., V5 head_Caruncle -> V6 caruncle shader)
-        if (ShaderSplits.TryGetValue((shader, type), out var split))
+        if (isV6Target && ShaderSplits.TryGetValue((shader, type), out var split))
             return split;
 
         // Splits return before this line, so a split pair never gets the prefix or 2K26 remaps.
         var mappedShader = MapShaderName(shader, source, target);
         var mappedType = type;
-        // The type map is applied in every direction, so a V6-to-V5 move also turns "Final" into
-        // "NewHair_ColorChanging".
-        if (TypeNameMap.TryGetValue(type, out string? v6Type))
+        // A V5 target keeps its own template names, such as "Final".
+        if (isV6Target && TypeNameMap.TryGetValue(type, out string? v6Type))
         {
             mappedType = v6Type;
         }

@@ -14,8 +14,8 @@ public class ShaderPropertySchema
     public string Name { get; set; } = string.Empty;
     /// <summary>Property type.</summary>
     public MtlPropertyType Type { get; set; }
-    /// <summary>Whether this property is common across observed instances.</summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    /// <summary>Whether this property is common across observed instances. Always written, since it
+    /// starts out true and false is the value worth keeping.</summary>
     public bool IsCommon { get; set; } = true;
     /// <summary>True if 100% of observed instances have this non-default property.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]

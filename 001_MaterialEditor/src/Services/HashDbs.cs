@@ -121,7 +121,8 @@ public class TextureHashDb
 
         try
         {
-            foreach (var ddsFile in Directory.EnumerateFiles(gameRoot, "*.dds", SearchOption.AllDirectories))
+            // An unreadable subfolder is skipped instead of ending the walk.
+            foreach (var ddsFile in Directory.EnumerateFiles(gameRoot, "*.dds", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
             {
                 var normFile = Path.GetFullPath(ddsFile).Replace('\\', '/');
                 if (!normFile.StartsWith(normRoot, StringComparison.OrdinalIgnoreCase))
@@ -149,8 +150,8 @@ public class TextureHashDb
         }
         catch { }
 
-        // Any enumeration error ends the walk early and returns whatever was registered up to that
-        // point.
+        // Any other enumeration error ends the walk early and returns whatever was registered up to
+        // that point.
         return db;
     }
 

@@ -69,7 +69,10 @@ public partial class JmtlFileService
     {
         return fd.Type switch
         {
-            FT.U64 => FindProp(mat, fd.PropName) is MtlPropertyValue p && p.Type == MtlPropertyType.Hash && p.Value is ulong u ? u : null,
+            // A hash stored as a signed number keeps its bits, so -1 is the all-ones hash.
+            FT.U64 => FindProp(mat, fd.PropName) is MtlPropertyValue p && p.Type == MtlPropertyType.Hash
+                ? UnwrapJsonElement(p.Value) switch { ulong u => u, long l => (ulong)l, int i => (ulong)i, _ => (object?)null }
+                : null,
             FT.F32 => CoerceFloat(FindProp(mat, fd.PropName)?.Value),
             FT.Bool => CoerceBool(FindProp(mat, fd.PropName)?.Value),
             FT.U8 => fd.PropName switch
@@ -81,14 +84,14 @@ public partial class JmtlFileService
             FT.U16 => fd.PropName switch
             {
 
-                "hairType" => mat.Properties.FirstOrDefault(p => p.Name == "hairType")?.Value is int htI ? htI : 1,
+                "hairType" => CoerceUShortAsInt(mat.Properties.FirstOrDefault(p => p.Name == "hairType")?.Value) ?? 1,
                 _ => CoerceUShortAsInt(FindProp(mat, fd.PropName)?.Value),
             },
 
             FT.ColorChild => ResolveColor(mat, fd.PropName),
             FT.UvChild => ResolveUv(mat, fd.PropName),
-            FT.GlowChild => FindProp(mat, fd.PropName)?.Value is float[] f ? f : null,
-            FT.RgbaChild => FindProp(mat, fd.PropName)?.Value is float[] r ? r : null,
+            FT.GlowChild => UnwrapJsonElement(FindProp(mat, fd.PropName)?.Value) is float[] f ? f : null,
+            FT.RgbaChild => UnwrapJsonElement(FindProp(mat, fd.PropName)?.Value) is float[] r ? r : null,
             _ => null,
         };
     }
@@ -221,7 +224,7 @@ public partial class JmtlFileService
         // The separate R/G/B channels win over a merged vector. Arrays longer than 3 are cut to
         // RGB.
         var prop = mat.Properties.FirstOrDefault(p => p.Name == baseName);
-        if (prop?.Value is float[] arr && arr.Length >= 3)
+        if (UnwrapJsonElement(prop?.Value) is float[] arr && arr.Length >= 3)
             return new[] { arr[0], arr[1], arr[2] };
         return null;
     }
@@ -265,7 +268,7 @@ public partial class JmtlFileService
 
         var prop = mat.Properties.FirstOrDefault(p => p.Name == baseName);
         // The merged vector is the last resort. Extra components beyond the first two are dropped.
-        if (prop?.Value is float[] arr && arr.Length >= 2)
+        if (UnwrapJsonElement(prop?.Value) is float[] arr && arr.Length >= 2)
             return new[] { arr[0], arr[1] };
         return null;
     }

@@ -537,8 +537,7 @@ public class ShaderDatabaseService
         var resultLock = new object();
         var searchOption = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
         // A case-insensitive file system returns the same files for both case variants of each
-        // pattern. Distinct removes those duplicates. ScanDirectory has no such step and may scan
-        // a file twice.
+        // pattern. Distinct removes those duplicates, as it does in ScanDirectory.
         var files = Directory.GetFiles(directoryPath, "*.mtl", searchOption)
              .Concat(Directory.GetFiles(directoryPath, "*.MTL", searchOption))
              .Concat(Directory.GetFiles(directoryPath, "*.mtls", searchOption))
@@ -631,7 +630,8 @@ public class ShaderDatabaseService
         var files = Directory.GetFiles(directoryPath, "*.mtl", searchOption)
             .Concat(Directory.GetFiles(directoryPath, "*.MTL", searchOption))
             .Concat(Directory.GetFiles(directoryPath, "*.mtls", searchOption))
-            .Concat(Directory.GetFiles(directoryPath, "*.MTLS", searchOption));
+            .Concat(Directory.GetFiles(directoryPath, "*.MTLS", searchOption))
+            .Distinct();
 
         foreach (var file in files)
         {
@@ -817,7 +817,7 @@ public class ShaderDatabaseService
             foreach (var s in v6Shaders)
                 if (!shaders.Contains(s)) shaders.Add(s);
         }
-        else
+        if (gameTarget == null || gameTarget < GameTarget.WWE_2K24)
         {
             // V4 shader names
             string[] v4Shaders = ["yCS_gear", "yCS_trans", "yCS_hair", "yCS_skin", "yCS_eye", "yPBR",
@@ -927,8 +927,11 @@ public class ShaderDatabaseService
             }
 
             propSchema.ObservationCount++;
+        }
 
-            // Update commonality (if seen in >50% of files)
+        // Update commonality (if seen in >50% of files), also for properties this material lacks
+        foreach (var propSchema in schema.Properties.Values)
+        {
             var frequency = (float)propSchema.ObservationCount / schema.TotalObservations;
             propSchema.IsCommon = frequency > 0.5f;
             propSchema.IsRequired = frequency > 0.95f;
@@ -1055,7 +1058,8 @@ public class ShaderDatabaseService
             matchType = "contains";
         }
 
-        if (pattern == null)
+        // A shaderless material has nothing to suggest.
+        if (pattern == null || string.IsNullOrEmpty(shader))
             return;
 
         // Check if we already have this mapping

@@ -31,13 +31,14 @@ namespace MaterialEditor.Services
     {
         // CRC32C hashes for DXGI format mapping.
         // DxgiToBC maps DXGI_FORMAT codes to BC format names (TdbFileService.ComputeCrc32C of name string).
+        // Each row is the format's TYPELESS, UNORM and UNORM_SRGB (BC4/BC5: SNORM) codes; only SRGB gets 5.
         private static readonly Dictionary<uint, (uint hash, byte channels, string name)> DxgiToBC = new()
         {
-            { 71,  (2144980375, 4, "bc1") }, { 72,  (2144980375, 4, "bc1") }, { 73,  (2144980375, 5, "bc1") },
-            { 77,  (2665659744, 4, "bc3") }, { 78,  (2665659744, 4, "bc3") }, { 79,  (2665659744, 5, "bc3") },
-            { 80,  (1244191115, 4, "bc4") }, { 81,  (1244191115, 4, "bc4") }, { 82,  (1244191115, 4, "bc4") },
-            { 83,  (3091421832, 4, "bc5") }, { 84,  (3091421832, 4, "bc5") }, { 85,  (3091421832, 4, "bc5") },
-            { 98,  (1501047423, 4, "bc7") }, { 99,  (1501047423, 4, "bc7") }, { 100, (1501047423, 5, "bc7") }
+            { 70,  (2144980375, 4, "bc1") }, { 71,  (2144980375, 4, "bc1") }, { 72,  (2144980375, 5, "bc1") },
+            { 76,  (2665659744, 4, "bc3") }, { 77,  (2665659744, 4, "bc3") }, { 78,  (2665659744, 5, "bc3") },
+            { 79,  (1244191115, 4, "bc4") }, { 80,  (1244191115, 4, "bc4") }, { 81,  (1244191115, 4, "bc4") },
+            { 82,  (3091421832, 4, "bc5") }, { 83,  (3091421832, 4, "bc5") }, { 84,  (3091421832, 4, "bc5") },
+            { 97,  (1501047423, 4, "bc7") }, { 98,  (1501047423, 4, "bc7") }, { 99,  (1501047423, 5, "bc7") }
         };
 
         // Reverse: CRC32C hash → block size in bytes (8 bytes/block for DXT1/BC1/BC4, 16 for others).
@@ -297,9 +298,9 @@ namespace MaterialEditor.Services
                 // both header kinds; DXT3 and DXT5 both map to BC3.
                 dxgiFormat = fourCC switch
                 {
-                    0x31545844 => 72, // DXT1 → BC1
-                    0x33545844 => 78, // DXT3 → BC3
-                    0x35545844 => 78, // DXT5 → BC3
+                    0x31545844 => 71, // DXT1 → BC1
+                    0x33545844 => 77, // DXT3 → BC3
+                    0x35545844 => 77, // DXT5 → BC3
                     0x31495441 => 81, // ATI1 → BC4
                     0x32495441 => 84, // ATI2 → BC5
                     _ => 0

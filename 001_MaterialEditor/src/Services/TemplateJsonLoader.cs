@@ -173,7 +173,8 @@ namespace MaterialEditor.Services
             }
             else if (element.TryGetProperty("uint", out var uintEl))
             {
-                int val = uintEl.GetInt32();
+                // Values of 2^31 and above keep their bits in the int.
+                int val = uintEl.TryGetInt32(out var i32) ? i32 : unchecked((int)uintEl.GetUInt32());
                 // A uint of 0 or 1 becomes Bool and is exported back under "uint", so the round
                 // trip keeps the value.
                 prop.Type = (val == 0 || val == 1) ? MtlPropertyType.Bool : MtlPropertyType.Int;
@@ -191,8 +192,9 @@ namespace MaterialEditor.Services
             }
             else if (element.TryGetProperty("vector", out var vecEl))
             {
-                prop.Type = MtlPropertyType.Vec4;
-                prop.Value = ParseFloatArray(vecEl, 4);
+                // A two-component vector is exported under "vector" too, and comes back as Vec2.
+                prop.Type = vecEl.ValueKind == JsonValueKind.Array && vecEl.GetArrayLength() == 2 ? MtlPropertyType.Vec2 : MtlPropertyType.Vec4;
+                prop.Value = ParseFloatArray(vecEl, prop.Type == MtlPropertyType.Vec2 ? 2 : 4);
             }
             else if (element.TryGetProperty("shared_vec", out var sharedVec))
             {

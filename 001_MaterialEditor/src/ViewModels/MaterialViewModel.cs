@@ -47,13 +47,14 @@ namespace MaterialEditor.ViewModels
             {
                 if (Material.Name != value)
                 {
+                    var oldSuggestion = SuggestedShader;
                     Material.Name = value;
                     OnPropertyChanged();
                     // The predicted ".jmtl" filename embeds the slot name, so when
                     // it's unlinked we need to refresh the displayed hash text.
                     NotifyJmtlLinkChanged();
                     // Changing the slot name can change the suggested shader
-                    if (_dbService.SuggestShaderForSlot(value).Shader != Shader)
+                    if (_dbService.SuggestShaderForSlot(value).Shader != oldSuggestion)
                     {
                         OnPropertyChanged(nameof(SuggestedShader));
                     }
@@ -672,9 +673,9 @@ namespace MaterialEditor.ViewModels
                 foreach (var item in jsonElement.EnumerateArray())
                 {
                     if (i >= expectedLength) break;
-                    if (item.TryGetSingle(out float f))
+                    if (item.ValueKind == JsonValueKind.Number && item.TryGetSingle(out float f))
                         floats[i] = f;
-                    else if (item.TryGetDouble(out double d))
+                    else if (item.ValueKind == JsonValueKind.Number && item.TryGetDouble(out double d))
                         floats[i] = (float)d;
                     i++;
                 }

@@ -191,7 +191,7 @@ namespace MaterialEditor.ViewModels
         if (_property.Type == MtlPropertyType.String && string.IsNullOrEmpty(_valueString))
           return "(empty)";
         // An all-ones ulong is shown as "(null texture)" instead of its hex digits.
-        if (_property.Type == MtlPropertyType.Hash && _property.Value is ulong hu && hu == ulong.MaxValue)
+        if (_property.Type == MtlPropertyType.Hash && CoerceHash(_property.Value) == ulong.MaxValue)
           return "(null texture)";
         return _valueString;
       }
@@ -317,6 +317,8 @@ namespace MaterialEditor.ViewModels
     partial void OnValueStringChanged(string value)
     {
       ParseValueString(value);
+      OnPropertyChanged(nameof(Value));
+      OnPropertyChanged(nameof(DisplayValue));
     }
   }
 }

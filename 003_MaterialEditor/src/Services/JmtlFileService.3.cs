@@ -454,10 +454,9 @@ public void WriteDirectoryBake(
     // Phase 1.5: Write JMTLs — parallel for multi-slot bodies
     if (n > 1)
     {
-        // This writes files in parallel. If two slots resolve to the same path, the last write
-        // wins in no fixed order; the sequential loop in WriteDirectory keeps the later slot
-        // instead.
-        System.Threading.Tasks.Parallel.ForEach(pendingArr,
+        // This writes files in parallel, one write per path: when two slots resolve to the same
+        // path, only the later slot is written, as the sequential loop in WriteDirectory leaves it.
+        System.Threading.Tasks.Parallel.ForEach(pendingArr.GroupBy(w => w.Path).Select(g => g.Last()),
             w => File.WriteAllBytes(w.Path, w.Bytes));
     }
     else if (n == 1)
@@ -649,8 +648,9 @@ public static Dictionary<ulong, string> BuildLocalModJmtlDb(string? modRoot)
 
         foreach (var pattern in new[] { "*.jmtl", "*.mtls" })
         {
+            // An unreadable subfolder is skipped instead of ending the walk.
             foreach (var path in Directory.EnumerateFiles(
-                         modRoot, pattern, SearchOption.AllDirectories))
+                         modRoot, pattern, new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
             {
                 string fullNorm = Path.GetFullPath(path).Replace('\\', '/');
                 if (!fullNorm.StartsWith(modNorm, StringComparison.OrdinalIgnoreCase))

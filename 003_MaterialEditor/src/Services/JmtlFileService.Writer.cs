@@ -446,9 +446,9 @@ namespace MaterialEditor.Services
         /// one; U64 refs are written inline. Returns 0 when nothing is set.</summary>
         private int BuildHairSubTable(FlatBufferBuilder fbb, MtlMaterial mat)
         {
-            // Only an int value is read; a missing hairType or one of another type selects schema
-            // 1.
-            int hairType = mat.Properties.FirstOrDefault(p => p.Name == "hairType")?.Value as int? ?? 1;
+            // Any numeric value is read, as the root's hairType slot reads it; a missing hairType
+            // selects schema 1.
+            int hairType = CoerceUShortAsInt(mat.Properties.FirstOrDefault(p => p.Name == "hairType")?.Value) as int? ?? 1;
             var innerSchema = GetHairInnerWriteSchema(hairType);
 
             // First pass: build any UvChild tables we'll reference.
