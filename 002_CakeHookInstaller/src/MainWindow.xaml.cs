@@ -172,10 +172,11 @@ namespace CakeHookInstaller
         /// </summary>
         private async Task DownloadAndApplyInstallerUpdateAsync()
         {
+            Window? progressWindow = null;
             try
             {
                 // Show progress window
-                var progressWindow = new Window
+                progressWindow = new Window
                 {
                     Title = "Updating CakeInstaller",
                     Width = 350,
@@ -226,6 +227,7 @@ namespace CakeHookInstaller
             }
             catch (Exception ex)
             {
+                progressWindow?.Close();
                 MessageBox.Show(
                     $"Update error: {ex.Message}",
                     "Update Failed",
@@ -460,14 +462,15 @@ namespace CakeHookInstaller
                 return;
             }
 
-            // Escape closes the changelog first; only a second press leaves the install screen.
+            // Escape closes the changelog first; only a second press leaves the install screen, and
+            // not while an install is running (its progress bar shows).
             if (e.Key == Key.Escape)
             {
                 if (_changelogVisible)
                 {
                     ToggleChangelog();
                 }
-                else if (InstallScreen.Visibility == Visibility.Visible)
+                else if (InstallScreen.Visibility == Visibility.Visible && ProgressBar.Visibility != Visibility.Visible)
                 {
                     GoBackToSelection();
                 }
@@ -779,8 +782,9 @@ namespace CakeHookInstaller
             
             scale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleUp);
             scale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleUp);
-            scale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleDown);
-            scale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleDown);
+            // Composed, so the scale-down waits its BeginTime on top of the running scale-up.
+            scale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleDown, HandoffBehavior.Compose);
+            scale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleDown, HandoffBehavior.Compose);
         }
 
         /// <summary>
@@ -1521,16 +1525,17 @@ namespace CakeHookInstaller
         }
 
         /// <summary>
-        /// Order: clean the old install, get the package, extract it, record the version, then
-        /// remember the folder. File work runs on the thread pool so the UI keeps animating.
+        /// Order: get the package, clean the old install, extract it, record the version, then
+        /// remember the folder, so a failed download leaves the old install in place. File work
+        /// runs on the thread pool so the UI keeps animating.
         /// </summary>
         private async Task InstallCakeHookAsync()
         {
-            SetStatus("Cleaning up...", StatusType.Progress);
-            await Task.Run(() => CleanupExistingInstallation());
-
             var isCustomZip = UseCustomZipCheckBox.IsChecked == true;
             var zipPath = await GetCakeHookZipAsync(isCustomZip);
+
+            SetStatus("Cleaning up...", StatusType.Progress);
+            await Task.Run(() => CleanupExistingInstallation());
 
             SetStatus("Extracting CakeHook...", StatusType.Progress);
             await Task.Run(() => ExtractZipStrippingRoot(zipPath, _gamePath!));

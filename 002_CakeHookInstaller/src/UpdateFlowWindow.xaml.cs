@@ -23,6 +23,8 @@ namespace CakeHookInstaller
         private Stage _currentStage = Stage.Download;
         private string? _downloadedZipPath;
         private bool _completedSuccessfully;
+        /// <summary>Set when the window closes (Cancel); the flow then stops before it touches the app.</summary>
+        private bool _closed;
 
         public BeginUpdateRequest Request { get; }
         public bool ExitOnClose { get; set; } = false;
@@ -50,6 +52,7 @@ namespace CakeHookInstaller
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
+            _closed = true;
             if (!string.IsNullOrEmpty(_downloadedZipPath) && File.Exists(_downloadedZipPath))
                 { try { File.Delete(_downloadedZipPath); } catch { } }
             if (ExitOnClose)
@@ -66,9 +69,12 @@ namespace CakeHookInstaller
                 _downloadedZipPath = await StageDownloadAsync();
                 if (string.IsNullOrEmpty(_downloadedZipPath))
                     throw new Exception("Failed to download update package");
+                // Cancelled during the download: the package arrived after OnClosed, so it goes here.
+                if (_closed) { try { File.Delete(_downloadedZipPath); } catch { } return; }
 
                 SetStage(Stage.Close, "Closing CakeView…", "Waiting for the app to exit so we can update files");
                 await StageWaitForCloseAsync();
+                if (_closed) return;
 
                 SetStage(Stage.Update, "Updating…", "Extracting the new build into your install folder");
                 await StageExtractAsync(_downloadedZipPath, Request.InstallDir);
@@ -122,18 +128,19 @@ namespace CakeHookInstaller
             catch { viewProc = null; }
 
             if (viewProc == null) return; // Already exited
+            using var _ = viewProc; // releases the process handle when this stage ends
 
             // Ask nicely first
             try { viewProc.CloseMainWindow(); } catch { }
 
             var sw = Stopwatch.StartNew();
-            while (!viewProc.HasExited && sw.ElapsedMilliseconds < 5000)
+            while (!viewProc.HasExited && sw.ElapsedMilliseconds < 5000 && !_closed)
             {
                 await Task.Delay(150);
                 ProgressDetailText.Text = "Waiting for CakeView to close…";
             }
 
-            if (!viewProc.HasExited)
+            if (!viewProc.HasExited && !_closed)
             {
                 ProgressDetailText.Text = "Forcing CakeView to close…";
                 try { viewProc.Kill(entireProcessTree: true); } catch { }
@@ -170,6 +177,7 @@ namespace CakeHookInstaller
                 int total = archive.Entries.Count;
                 int done = 0;
                 int skipped = 0;
+                int locked = 0;
 
                 foreach (var entry in archive.Entries)
                 {
@@ -242,7 +250,7 @@ namespace CakeHookInstaller
                         // Retry once in case the OS just released the handle.
                         Thread.Sleep(400);
                         try { entry.ExtractToFile(destPath, true); }
-                        catch (IOException) { skipped++; }
+                        catch (IOException) { skipped++; locked++; }
                     }
 
                     done++;
@@ -254,6 +262,9 @@ namespace CakeHookInstaller
                         ProgressDetailText.Text = $"{local} of {totalLocal} files";
                     }));
                 }
+                // The rest is extracted, but a file that kept its old version fails the update.
+                if (locked > 0)
+                    throw new IOException($"{locked} file(s) were still in use and kept their old version");
             });
             ProgressDetailText.Text = "";
         }

@@ -126,6 +126,7 @@ public class SupabaseService : IDisposable
 
     internal async Task<string?> DownloadFileAsync(string url, string prefix, IProgress<(long current, long total)>? progress = null)
     {
+        string? tempPath = null;
         try
         {
             // Completing on headers lets the body stream to disk instead of being buffered in
@@ -136,7 +137,7 @@ public class SupabaseService : IDisposable
             // Without a Content-Length header the total is -1 in every progress report, so
             // consumers must handle an unknown total.
             var totalBytes = response.Content.Headers.ContentLength ?? -1;
-            var tempPath = Path.Combine(Path.GetTempPath(), $"{prefix}_{Guid.NewGuid()}.zip");
+            tempPath = Path.Combine(Path.GetTempPath(), $"{prefix}_{Guid.NewGuid()}.zip");
 
             using var contentStream = await response.Content.ReadAsStreamAsync();
             using var fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
@@ -155,11 +156,13 @@ public class SupabaseService : IDisposable
             }
 
             // The file stream closes when this method returns, so the caller can open the path at
-            // once; nothing here deletes the file.
+            // once; only a failed download deletes the file.
             return tempPath;
         }
         catch
         {
+            // The streams are closed by now, so a partly written file can be removed.
+            if (tempPath != null) { try { File.Delete(tempPath); } catch { } }
             return null;
         }
     }
