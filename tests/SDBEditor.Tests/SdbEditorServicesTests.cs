@@ -79,9 +79,26 @@ public class SdbEditorServicesTests
         Assert.Equal("Added", sdb.GetText(0x20000000));
         Assert.Equal(7, manager.CurrentMetadata!.OnlineId);
         Assert.Equal(2, manager.Entries.Count);
+        // Replacing an entry with another entry's id is skipped, and the replaced id stays taken.
+        manager.Entries[0] = new SharelistEntry { HashId = 0x20000000, Text = "id of the other entry" };
+        manager.Entries.Add(new SharelistEntry { HashId = 0x10000001, Text = "still a duplicate" });
+        Assert.Equal(2, manager.Entries.Count);
 
         File.WriteAllText(path, "HashID: 0x40000000, Never applied\nUpdate: {not json\n");
         Assert.ThrowsAny<Exception>(() => manager.ImportIntoSdb(path, sdb));
         Assert.False(sdb.ContainsGuid(0x40000000));
+    }
+
+    [Fact]
+    public void HandlersSdbFile_SaveToBytesKeepsTheFilesOwnPath()
+    {
+        string path = Path.Combine(_fx.Root, "KID_US.sdb");
+        var file = SDBEditor.Handlers.SdbCrypto.Create();
+        file.Add(0x10000001, "Hello");
+        file.Save(path);
+        var opened = SDBEditor.Handlers.SdbCrypto.Open(path);
+
+        Assert.Equal(File.ReadAllBytes(path), opened.SaveToBytes());
+        Assert.Equal(path, opened.SourcePath);
     }
 }

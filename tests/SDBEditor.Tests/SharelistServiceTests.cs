@@ -118,6 +118,24 @@ public class SharelistServiceTests : IDisposable
         Assert.Equal(2, (await _svc.GetSharelistByIdAsync(id))!.Downloads);
         Assert.Equal(new[] { id }, _svc.GetDownloadedSharelists());
         await Assert.ThrowsAsync<Exception>(() => _svc.DownloadSharelistAsync(9999, target));
+
+        // An update is reported until it has been downloaded again.
+        await _svc.UpdateSharelistAsync(id, await Sharelist("Downloaded v2"));
+        Assert.True(await _svc.HasUpdatesAsync(id));
+        await _svc.DownloadSharelistAsync(id, target);
+        Assert.False(await _svc.HasUpdatesAsync(id));
+    }
+
+    [Fact]
+    public async Task UserData_AnUnreadableFileIsKeptBesideTheOneSavedOverIt()
+    {
+        const string damaged = "{ \"SharelistKeys\": { \"5\": \"key-of-five\" ";
+        File.WriteAllText(_fx.UserDataFile, damaged);
+        using var svc = new SharelistDatabaseService(_connection);
+
+        await svc.UploadSharelistAsync(await Sharelist("After damage"));
+        Assert.Equal(damaged, File.ReadAllText(_fx.UserDataFile + ".bak"));
+        File.Delete(_fx.UserDataFile + ".bak");
     }
 
     [Fact]

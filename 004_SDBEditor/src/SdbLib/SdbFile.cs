@@ -67,9 +67,8 @@ namespace SdbLib {
 
             foreach (var (address, size, guid) in entries) {
                 // Entries whose data runs past the end of the file are skipped silently, so Count
-                // can be lower than the header count. The sum is computed in uint and can wrap for
-                // very large values.
-                if (address + size > fileBytes.Length)
+                // can be lower than the header count. The sum is taken in long, so it cannot wrap.
+                if ((long)address + size > fileBytes.Length)
                     continue;
 
                 byte[] data = new byte[size];
@@ -166,19 +165,20 @@ namespace SdbLib {
                 }
             }
 
-            // SourcePath then points to the file just written, and SaveToBytes sets it to a temp
-            // file that is already deleted.
+            // SourcePath then points to the file just written; SaveToBytes puts its own back.
             SourcePath = filePath;
         }
 
         /// Save to a byte array instead of disk. Useful for storing in Local Storage, database BLOBs, or sending over the network.
         public byte[] SaveToBytes() {
             string tempPath = Path.GetTempFileName();
+            string sourcePath = SourcePath;
             try {
                 Save(tempPath);
                 return File.ReadAllBytes(tempPath);
             } finally {
-                // The temp file is deleted even if Save throws.
+                // The temp file is deleted even if Save throws, and SourcePath stays the real file.
+                SourcePath = sourcePath;
                 File.Delete(tempPath);
             }
         }

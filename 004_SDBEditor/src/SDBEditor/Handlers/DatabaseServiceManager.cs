@@ -130,8 +130,9 @@ namespace SDBEditor.Handlers
                 // Initialize database service on background thread
                 await Task.Run(() =>
                 {
-                    // _dbService is assigned before the probe. If the probe fails it stays set,
-                    // but SharedDatabaseService refuses it while _isInitialized is false.
+                    // _dbService is assigned before the probe. If the probe fails it is disposed
+                    // but stays set, and SharedDatabaseService refuses it while _isInitialized is
+                    // false.
                     _dbService = new SharelistDatabaseService(connectionString, null);
                     
                     // Test database connection
@@ -143,6 +144,7 @@ namespace SDBEditor.Handlers
                     }
                     catch (Exception dbEx)
                     {
+                        _dbService.Dispose();
                         throw new Exception("Failed to connect to database", dbEx);
                     }
                 });

@@ -62,7 +62,7 @@ namespace SDBEditor.Handlers
                     {
                         // Records whose string would run past the end of the data are dropped
                         // without error, so Count can be lower than the header count.
-                        if (strOffset + strLength > fileBytes.Length) continue;
+                        if ((long)strOffset + strLength > fileBytes.Length) continue;
 
                         var textBlob = new byte[strLength];
                         System.Array.Copy(fileBytes, (int)strOffset, textBlob, 0, (int)strLength);
@@ -187,14 +187,15 @@ namespace SDBEditor.Handlers
         public byte[] SaveToBytes()
         {
             // A temporary file is used so the bytes match Save exactly; it is deleted even if Save
-            // throws.
+            // throws, and SourcePath is kept pointing at the real file.
             string tempFile = System.IO.Path.GetTempFileName();
+            string? sourcePath = SourcePath;
             try
             {
                 Save(tempFile);
                 return System.IO.File.ReadAllBytes(tempFile);
             }
-            finally { System.IO.File.Delete(tempFile); }
+            finally { SourcePath = sourcePath; System.IO.File.Delete(tempFile); }
         }
 
         #endregion

@@ -149,13 +149,18 @@ namespace SDBEditor.Handlers
                         _hashIds.Remove(oldItem.HashId);
                         _hashLookup.Remove(oldItem.HashId);
                     }
-                    // If the new HashId belongs to a different item, the replace is skipped, but
-                    // the old item's ID has already been removed from the set and lookup.
+                    // If the new HashId belongs to a different item, the replace is skipped and the
+                    // old item's ID goes back into the set and lookup.
                     if (!_hashIds.Contains(item.HashId))
                     {
                         _hashIds.Add(item.HashId);
                         _hashLookup[item.HashId] = item;
                         base.SetItem(index, item);
+                    }
+                    else if (index >= 0 && index < Count)
+                    {
+                        _hashIds.Add(this[index].HashId);
+                        _hashLookup[this[index].HashId] = this[index];
                     }
                 }
             }

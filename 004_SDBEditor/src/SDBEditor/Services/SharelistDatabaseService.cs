@@ -160,7 +160,8 @@ namespace SDBEditor.Services
 
         /// <summary>
         /// A missing file is created with defaults right away. A file that is unreadable or corrupt
-        /// is replaced in memory only, and is not overwritten until the next save.
+        /// is replaced in memory only; a copy of it is kept as user_sharelists.json.bak, since the
+        /// next save overwrites it.
         /// </summary>
         private void LoadUserData()
         {
@@ -181,6 +182,7 @@ namespace SDBEditor.Services
             }
             catch
             {
+                try { File.Copy(_userDataPath, _userDataPath + ".bak", true); } catch { }
                 _userData = new UserSharelistData();
             }
         }
@@ -224,8 +226,9 @@ namespace SDBEditor.Services
 
 
         /// <summary>
-        /// Blocks on an async database call with .Result, so it can wait up to the 10 s start-up
-        /// timeout. Failures surface as an AggregateException. When signed in, a server match wins;
+        /// Blocks on an async database call, run on the thread pool so a UI thread's context cannot
+        /// deadlock it; it can wait up to the 10 s start-up timeout. Failures surface as an
+        /// AggregateException. When signed in, a server match wins;
         /// otherwise only the presence of a local key is checked, not whether its hash still
         /// matches.
         /// </summary>
@@ -234,7 +237,7 @@ namespace SDBEditor.Services
             // Check authenticated user first
             if (_authService?.IsAuthenticated == true)
             {
-                var sharelist = GetSharelistByIdAsync(sharelistId).Result;
+                var sharelist = Task.Run(() => GetSharelistByIdAsync(sharelistId)).Result;
                 if (sharelist != null && sharelist.UserId == _authService.CurrentUserId)
                     return true;
             }
@@ -263,17 +266,15 @@ namespace SDBEditor.Services
         }
 
         /// <summary>
-        /// Only the first download records a LastViewedVersions time. Downloading the same id again
-        /// leaves the old timestamp, so HasUpdatesAsync keeps comparing against the first download.
+        /// Every download records the LastViewedVersions time, so HasUpdatesAsync compares against
+        /// the latest download; the id is listed once.
         /// </summary>
         public void TrackDownload(int sharelistId)
         {
             if (!_userData.DownloadedSharelists.Contains(sharelistId))
-            {
                 _userData.DownloadedSharelists.Add(sharelistId);
-                _userData.LastViewedVersions[sharelistId] = DateTime.UtcNow;
-                SaveUserData();
-            }
+            _userData.LastViewedVersions[sharelistId] = DateTime.UtcNow;
+            SaveUserData();
         }
 
         public List<int> GetDownloadedSharelists()
@@ -1047,16 +1048,16 @@ namespace SDBEditor.Services
         /// <summary>
         /// Takes over every anonymous sharelist whose stored local key still matches its AuthorKey.
         /// It sets UserId and IsAuthenticated but keeps AuthorKey and the local key. Returns the
-        /// number claimed. Any error stops the loop, is logged, and returns 0 even if some rows
-        /// were already updated.
+        /// number claimed. Any error stops the loop and is logged; the rows claimed before it are
+        /// still counted.
         /// </summary>
         public async Task<int> ClaimAnonymousSharelistsAsync(string userId)
         {
+            int claimedCount = 0;
             try
             {
                 await EnsureInitializedAsync();
                 
-                int claimedCount = 0;
                 // Works on a copy of the keys, so the loop is not affected if the dictionary
                 // changes during the awaits.
                 var sharelistKeys = _userData.SharelistKeys.ToList();
@@ -1107,7 +1108,7 @@ namespace SDBEditor.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"Failed to claim sharelists: {ex.Message}");
-                return 0;
+                return claimedCount;
             }
         }
 

@@ -298,10 +298,10 @@ namespace SDBEditor.Views
                 try
                 {
                     GlyphMappingConfig.Instance.ExportTo(dlg.FileName);
-                    // This count includes rows that SaveToConfig skipped, such as blank ones and
-                    // later duplicates. It can be higher than the number of entries written.
+                    // The count is of the entries written, without the blank and duplicate rows
+                    // that SaveToConfig skipped.
                     MessageBox.Show(
-                        $"Exported {_rows.Count} mappings to:\n{dlg.FileName}",
+                        $"Exported {GlyphMappingConfig.Instance.Mappings.Count} mappings to:\n{dlg.FileName}",
                         "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 catch (Exception ex)

@@ -250,9 +250,9 @@ namespace SDBEditor.Views
             // that case.
             if (helper.Handle != IntPtr.Zero)
             {
-                // With bInvert set to false, the call is made once per event rather than as a
+                // With bInvert set to true, the window flashes once per event rather than as a
                 // repeating flash.
-                FlashWindow(helper.Handle, false);
+                FlashWindow(helper.Handle, true);
             }
         }
     }

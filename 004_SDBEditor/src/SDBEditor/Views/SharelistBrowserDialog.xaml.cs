@@ -73,7 +73,8 @@ namespace SDBEditor.Views
                                 // In "only mine" mode, a new upload is inserted only if the
                                 // current user owns it. Index 0 puts it at the top of the list
                                 // without a full reload.
-                                if (!_showOnlyMine || _dbService.IsUserSharelist(evt.Sharelist.Id))
+                                // A search or a later page is not the newest list, so it is left as is.
+                                if ((!_showOnlyMine || _dbService.IsUserSharelist(evt.Sharelist.Id)) && _currentPage == 1 && string.IsNullOrEmpty(_searchQuery))
                                 {
                                     var newItem = new OnlineSharelistItemViewModel(evt.Sharelist, _dbService.IsUserSharelist(evt.Sharelist.Id));
                                     _sharelists.Insert(0, newItem);
@@ -355,9 +356,9 @@ namespace SDBEditor.Views
 
                     ShowLoading(true, "Preparing upload...");
 
-                    var tempFile = System.IO.Path.GetTempFileName();
+                    var tempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
                     // ChangeExtension returns a different path with the .sharesdb extension, and
-                    // the export writes to that path.
+                    // the export writes to that path; nothing is created at either until then.
                     tempFile = System.IO.Path.ChangeExtension(tempFile, ".sharesdb");
 
                     // The export needs a metadata object, so an empty one is created when none
@@ -566,7 +567,7 @@ namespace SDBEditor.Views
                         SharelistManager.Instance.CurrentMetadata.Version = IncrementVersion(currentVersion);
                         SharelistManager.Instance.CurrentMetadata.ModifiedDate = DateTime.Now;
 
-                        var tempFile = System.IO.Path.GetTempFileName();
+                        var tempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
                         tempFile = System.IO.Path.ChangeExtension(tempFile, ".sharesdb");
 
                         // Export with updated metadata
@@ -580,7 +581,9 @@ namespace SDBEditor.Views
 
                         ShowLoading(true, "Updating sharelist...");
 
-                        await _dbService.UpdateSharelistAsync(sharelistId, tempFile, secretKey);
+                        // A refused update leaves the version as it was, so a retry bumps it once.
+                        try { await _dbService.UpdateSharelistAsync(sharelistId, tempFile, secretKey); }
+                        catch { SharelistManager.Instance.CurrentMetadata.Version = currentVersion; throw; }
 
                         // Clean up temp file
                         try { System.IO.File.Delete(tempFile); } catch { }
