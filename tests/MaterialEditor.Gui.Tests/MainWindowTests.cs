@@ -1,6 +1,6 @@
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.LogicalTree;
-using System.Text.Json;
 using Avalonia.Threading;
 using MaterialEditor.Models;
 using MaterialEditor.Services;
