@@ -205,7 +205,7 @@ public class MtlFile
     /// <summary>
     /// Defaults to V6 with MTL! v4, which GameFormatInfo detects as 2K26.
     /// </summary>
-    public uint Version { get; set; } = 6;
+    public uint Version { get; set; } = VERSION_V6;
     public const uint VERSION_V6 = 0x00000006;
     public const uint VERSION_V5 = 0x00000005;
 

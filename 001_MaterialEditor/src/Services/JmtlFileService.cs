@@ -71,7 +71,7 @@ public partial class JmtlFileService
         {
             // A hash stored as a signed number keeps its bits, so -1 is the all-ones hash.
             FT.U64 => FindProp(mat, fd.PropName) is MtlPropertyValue p && p.Type == MtlPropertyType.Hash
-                ? UnwrapJsonElement(p.Value) switch { ulong u => u, long l => (ulong)l, int i => (ulong)i, _ => (object?)null }
+                ? UnwrapJsonElement(p.Value) switch { ulong u => u, long l => (ulong)l, int i => (ulong)i, _ => null }
                 : null,
             FT.F32 => CoerceFloat(FindProp(mat, fd.PropName)?.Value),
             FT.Bool => CoerceBool(FindProp(mat, fd.PropName)?.Value),

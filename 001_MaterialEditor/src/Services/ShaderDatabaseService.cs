@@ -359,7 +359,7 @@ public class ShaderDatabaseService
             // Only properties seen on more than half of the profile's samples qualify. Exactly
             // half is excluded: 2 of 4 gives 0.5 and is skipped, 3 of 4 qualifies. Math.Max keeps
             // the division defined for a profile with zero samples.
-            if ((double)pd.SampleCount / total <= 0.5) continue;
+            if ((double)pd.SampleCount / total <= ShaderDatabase.MAJORITY_THRESHOLD) continue;
 
             object? value = pd.Type switch
             {
@@ -699,7 +699,7 @@ public class ShaderDatabaseService
             foreach (var (propName, pd) in profile.Defaults)
             {
                 // Only properties seen on more than half of the samples
-                if ((double)pd.SampleCount / total <= 0.5)
+                if ((double)pd.SampleCount / total <= ShaderDatabase.MAJORITY_THRESHOLD)
                     continue;
 
                 // Learned hashes are reset to 0 so a new material never points at another file's
@@ -990,7 +990,7 @@ public class ShaderDatabaseService
                 // back up before the new value is added. With an average of 0.5 over 3 samples and
                 // a new value of 0.9, the result is (0.5*3 + 0.9) / 4 = 0.6. The first observation
                 // also passes through here with newCount 1 and keeps its own value.
-                existing.Value = (runningF * (newCount - 1) + curF) / (float)newCount;
+                existing.Value = (runningF * (newCount - 1) + curF) / newCount;
                 existing.ComputationMethod = "average";
             }
             else if (prop.Type == MtlPropertyType.String &&
@@ -1009,7 +1009,7 @@ public class ShaderDatabaseService
             {
                 var newCount = existing.SampleCount;
                 for (int i = 0; i < runningA.Length; i++)
-                    runningA[i] = (runningA[i] * (newCount - 1) + curA[i]) / (float)newCount;
+                    runningA[i] = (runningA[i] * (newCount - 1) + curA[i]) / newCount;
                 existing.ComputationMethod = "average";
             }
         }

@@ -138,7 +138,7 @@ namespace MaterialEditor.Services
 
             // TailHash is read only when the version and the header's entry size both say v6, so a
             // v6 header that declares 48-byte entries is read as v5.
-            bool isV6 = tdb.Version >= 6 && tdb.EntrySize == ENTRY_SIZE_V6;
+            bool isV6 = tdb.Version >= VERSION_V6 && tdb.EntrySize == ENTRY_SIZE_V6;
 
             for (uint i = 0; i < count; i++)
             {

@@ -84,7 +84,7 @@ namespace MaterialEditor.ViewModels
             {
                 if (JmtlFileService.IsJmtlPath(path))
                 {
-                    file = new MtlFile { Version = 6, MtlBlockVersion = 4, FilePath = path };
+                    file = new MtlFile { Version = MtlFile.VERSION_V6, MtlBlockVersion = MtlFile.MTL_VERSION_V4, FilePath = path };
                     file.Materials.Add(_jmtlService.ReadFile(path));
                     file.TocEntryHashes.Add(0);
                 }
