@@ -92,7 +92,7 @@ namespace MaterialEditor.Services
             m.Properties.Add(new MtlPropertyValue
             {
                 Name = n, Type = t, Value = val,
-                OriginalValue = val is float[] ? (float[])((float[])val).Clone() : val
+                OriginalValue = val is float[] arr ? arr.Clone() : val
             });
         }
 
@@ -378,7 +378,7 @@ private static void EnsureFacepaintFeatureActivation(MtlFile file, string mtlsPa
                     {
                         Name = name,
                         Type = MtlPropertyType.Hash,
-                        Value = defaultValue is ulong u ? u : (ulong)0UL,
+                        Value = defaultValue is ulong u ? u : 0UL,
                     });
                 }
             }
@@ -839,7 +839,7 @@ public static int ImportTocHashesFrom(MtlFile file, string referenceMtlsPath)
                 names.WriteByte(0);
             }
             byte[] nameBlob = names.ToArray();
-            WriteMtlsHeader(bw, 0x06u, nameBlob, nameOffsets, file);
+            WriteMtlsHeader(bw, MtlFile.VERSION_V6, nameBlob, nameOffsets, file);
 
             // One empty "MTL!" record per material.
             foreach (var m in file.Materials)
@@ -847,8 +847,8 @@ public static int ImportTocHashesFrom(MtlFile file, string referenceMtlsPath)
                 // Each record is the 4-byte "MTL!" magic, 4, 1 and 24 zero bytes, so every
                 // material adds exactly 36 bytes and a reader can step through the records by that
                 // fixed size.
-                bw.Write(0x214C544Du); // "MTL!"
-                bw.Write(4u);
+                bw.Write(MtlFile.MAGIC_MTL);
+                bw.Write(MtlFile.MTL_VERSION_V4);
                 bw.Write(1u);
                 bw.Write(new byte[24]);
             }
@@ -863,7 +863,7 @@ public static int ImportTocHashesFrom(MtlFile file, string referenceMtlsPath)
         internal static void WriteMtlsHeader(BinaryWriter bw, uint version, byte[] nameBlob, List<ushort> nameOffsets, MtlFile file)
         {
             var ms = bw.BaseStream;
-            bw.Write(0x734C544Du); // "MTLs"
+            bw.Write(MtlFile.MAGIC_MTLS);
             bw.Write(version);
             bw.Write(nameBlob.Length);
             bw.Write(nameBlob);

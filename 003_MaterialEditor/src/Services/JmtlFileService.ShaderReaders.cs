@@ -433,8 +433,8 @@ public partial class JmtlFileService
                         if (!c.Has(j)) continue;
                         int p = a + (int)rel + c.Off(j);
                         if (c.Off(j) % 4 != 0 || p + 4 > fb.Len)
-                        { Add(m, $"_f{i}.{j}", MtlPropertyType.Bool, p < fb.Len ? (int)fb.U8(p) : 0); continue; }
-                        Add(m, $"_f{i}.{j}", MtlPropertyType.Float, (object)fb.F32(p));
+                        { Add(m, $"_f{i}.{j}", MtlPropertyType.Bool, p < fb.Len ? fb.U8(p) : 0); continue; }
+                        Add(m, $"_f{i}.{j}", MtlPropertyType.Float, fb.F32(p));
                     }
                     // Once a child table is unrolled, the parent slot itself adds no property of
                     // its own.
@@ -444,9 +444,9 @@ public partial class JmtlFileService
             // Exact zero, or a finite magnitude between 1e-7 and 1e6, counts as a plausible float.
             // Anything else, such as NaN or 3e12, is taken as a 64-bit hash when 8 bytes remain,
             // and as the raw float otherwise.
-            if (f == 0 || (!float.IsNaN(f) && !float.IsInfinity(f) && Math.Abs(f) >= 1e-7f && Math.Abs(f) < 1e6f)) Add(m, $"_f{i}", MtlPropertyType.Float, (object)f);
-            else if (a + 8 <= fb.Len) Add(m, $"_f{i}", MtlPropertyType.Hash, (object)fb.U64(a));
-            else Add(m, $"_f{i}", MtlPropertyType.Float, (object)f);
+            if (f == 0 || (!float.IsNaN(f) && !float.IsInfinity(f) && Math.Abs(f) >= 1e-7f && Math.Abs(f) < 1e6f)) Add(m, $"_f{i}", MtlPropertyType.Float, f);
+            else if (a + 8 <= fb.Len) Add(m, $"_f{i}", MtlPropertyType.Hash, fb.U64(a));
+            else Add(m, $"_f{i}", MtlPropertyType.Float, f);
         }
     }
 

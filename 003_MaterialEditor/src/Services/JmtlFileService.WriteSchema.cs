@@ -8,7 +8,7 @@ namespace MaterialEditor.Services
     {
         /// <summary>
         /// Write-side slot list for each shader type: the mirror of the reader's per-type Rd* calls in
-        /// JmtlFileService.cs and .2.cs (same slot index, same property name, same field type), so that
+        /// JmtlFileService.cs and JmtlFileService.ShaderReaders.cs (same slot index, same property name, same field type), so that
         /// BuildJmtl followed by Parse gives back the same material. A Color child is named by its base
         /// (ResolveColor adds R/G/B), a UV child by the name ResolveUv finds its X/Y pair from.
         /// </summary>

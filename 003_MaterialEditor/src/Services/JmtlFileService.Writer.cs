@@ -115,7 +115,7 @@ namespace MaterialEditor.Services
             foreach (var fd in schema.Where(f => f.Type == FT.SubTable))
             {
                 // Only known producer: hair type-specific inner table
-                if (shader == (byte)0x16) // hair
+                if (shader == 0x16) // hair
                 {
                     var childOff = BuildHairSubTable(fbb, mat);
                     // BuildHairSubTable returns 0 when no inner field has a value, and the slot is
@@ -250,7 +250,7 @@ namespace MaterialEditor.Services
                             // The default is the bitwise NOT of the value, so it can never equal
                             // the value and the slot is always written, including 0 and
                             // ulong.MaxValue.
-                            fbb.AddUlong(fd.Index, u64, unchecked((ulong)~u64));
+                            fbb.AddUlong(fd.Index, u64, unchecked(~u64));
                         }
                         break;
                     case FT.F32:
@@ -505,7 +505,7 @@ namespace MaterialEditor.Services
                         break;
                     case FT.U64:
                         if (val is ulong u64)
-                            fbb.AddUlong(fd.Index, u64, unchecked((ulong)~u64));
+                            fbb.AddUlong(fd.Index, u64, unchecked(~u64));
                         break;
                     case FT.U8:
                         if (val is byte u8)
@@ -641,7 +641,7 @@ namespace MaterialEditor.Services
             // Synthesized "yCh_type0xHH" sentinels: parse the hex byte back out.
             _ when mat.Shader?.StartsWith("yCh_type0x") == true
                 => byte.Parse(mat.Shader.AsSpan(10), NumberStyles.HexNumber),
-            _ => (byte)0x15,
+            _ => 0x15,
         };
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace MaterialEditor.Services
             var dict = ReadDirectory(dir);
             // A folder-built set always gets these fixed version numbers, whatever the source
             // files hold.
-            var f = new MtlFile { Version = 6, MtlBlockVersion = 4, FilePath = dir };
+            var f = new MtlFile { Version = MtlFile.VERSION_V6, MtlBlockVersion = MtlFile.MTL_VERSION_V4, FilePath = dir };
             // Materials are ordered by name so the set comes out the same on every run. The string
             // table then lists those names in the same order, each as ASCII followed by a zero
             // byte.
