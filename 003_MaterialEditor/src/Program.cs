@@ -53,11 +53,10 @@ namespace MaterialEditor
                 }
                 if (!string.IsNullOrEmpty(reportPath))
                 {
-                    var rep = reportPath;
                     // The header is written only for a new or empty report. An existing report
                     // keeps its content, and new lines are appended after it.
-                    if (!File.Exists(rep) || new System.IO.FileInfo(rep).Length == 0)
-                        File.WriteAllText(rep, "# MtlSync bake report v2 — file\tslot\tfield\told_hash\tnew_hash\treason\ttarget\told_path\taction\tvariant\tintent\n");
+                    if (!File.Exists(reportPath) || new FileInfo(reportPath).Length == 0)
+                        File.WriteAllText(reportPath, "# MtlSync bake report v2 — file\tslot\tfield\told_hash\tnew_hash\treason\ttarget\told_path\taction\tvariant\tintent\n");
                 }
                 Dictionary<ulong, string>? bakeModDb = null;
                 string? bakeCachedRoot = null;
@@ -141,7 +140,7 @@ namespace MaterialEditor
                         reportPath = line.Substring(7).Trim();
                         try
                         {
-                            if (!File.Exists(reportPath) || new System.IO.FileInfo(reportPath).Length == 0)
+                            if (!File.Exists(reportPath) || new FileInfo(reportPath).Length == 0)
                                 File.WriteAllText(reportPath, "# MtlSync bake report v2 — file\tslot\tfield\told_hash\tnew_hash\treason\ttarget\told_path\taction\tvariant\tintent\n");
                             Console.WriteLine("REPORT_OK");
                         }
