@@ -202,13 +202,10 @@ namespace CakeHookInstaller
                     {
                         done++;
                         skipped++;
-                        int s_local = done;
-                        int s_total = total;
-                        int s_skipped = skipped;
                         Dispatcher.Invoke(new Action(() =>
                         {
-                            ProgressBar.Value = (double)s_local / s_total * 100;
-                            ProgressDetailText.Text = $"Skipped {s_skipped} bundled-installer file(s)";
+                            ProgressBar.Value = (double)done / total * 100;
+                            ProgressDetailText.Text = $"Skipped {skipped} bundled-installer file(s)";
                         }));
                         continue;
                     }
@@ -254,12 +251,10 @@ namespace CakeHookInstaller
                     }
 
                     done++;
-                    int local = done;
-                    int totalLocal = total;
                     Dispatcher.Invoke(new Action(() =>
                     {
-                        ProgressBar.Value = (double)local / totalLocal * 100;
-                        ProgressDetailText.Text = $"{local} of {totalLocal} files";
+                        ProgressBar.Value = (double)done / total * 100;
+                        ProgressDetailText.Text = $"{done} of {total} files";
                     }));
                 }
                 // The rest is extracted, but a file that kept its old version fails the update.
