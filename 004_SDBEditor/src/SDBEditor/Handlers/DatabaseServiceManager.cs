@@ -77,8 +77,7 @@ namespace SDBEditor.Handlers
                 throw new InvalidOperationException("Database manager not initialized. Call InitializeAsync first.");
             
             var connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["DefaultConnection"]?.ConnectionString;
-            var newInstance = new SharelistDatabaseService(connectionString, null);
-            return newInstance;
+            return new SharelistDatabaseService(connectionString, null);
         }
 
         /// <summary>

@@ -118,7 +118,7 @@ namespace SDBEditor.Handlers
             using var bw = new System.IO.BinaryWriter(fs);
 
             // Header
-            bw.Write(IsMangled ? (uint)0x100 : 0u);
+            bw.Write(IsMangled ? 0x100u : 0u);
             bw.Write((uint)sorted.Count);
 
             // String data starts after the header and the entry table
@@ -580,8 +580,8 @@ namespace SDBEditor.Handlers
                 UniqueTexts = new HashSet<string>(entriesTexts).Count,
                 EmptyEntries = entriesTexts.Count(t => string.IsNullOrWhiteSpace(t)),
                 DuplicateTexts = entriesTexts.GroupBy(t => t).Count(g => g.Count() > 1),
-                MinGuid = (uint)(_entries.Count > 0 ? _entries.Min(e => e.Guid) : 0),
-                MaxGuid = (uint)(_entries.Count > 0 ? _entries.Max(e => e.Guid) : 0),
+                MinGuid = _entries.Count > 0 ? _entries.Min(e => e.Guid) : 0,
+                MaxGuid = _entries.Count > 0 ? _entries.Max(e => e.Guid) : 0,
                 TotalTextBytes = entriesTexts.Sum(t => (long)System.Text.Encoding.UTF8.GetByteCount(t)),
                 Format = Format,
                 IsMangled = IsMangled
