@@ -1,12 +1,12 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using Avalonia.Markup.Xaml.MarkupExtensions;using MaterialEditor.Models;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using MaterialEditor.Models;
+
 namespace MaterialEditor.Views
 {
     public partial class SavePresetDialog : Window
