@@ -88,9 +88,9 @@ public class ShaderDatabaseService
                 if (loaded != null)
                 {
                     // Database version management - reject outdated databases
-                    if (loaded.Version < 7)
+                    if (loaded.Version < ShaderDatabase.DATABASE_VERSION)
                     {
-                        ScanProgress?.Invoke($"Database version {loaded.Version} is outdated (current: 7), starting fresh");
+                        ScanProgress?.Invoke($"Database version {loaded.Version} is outdated (current: {ShaderDatabase.DATABASE_VERSION}), starting fresh");
                         return false;
                     }
                     // The loaded database fully replaces the constructor's, including its fallback
@@ -131,9 +131,9 @@ public class ShaderDatabaseService
             if (loaded != null)
             {
                 // Database version management - reject outdated databases
-                if (loaded.Version < 7)
+                if (loaded.Version < ShaderDatabase.DATABASE_VERSION)
                 {
-                    ScanProgress?.Invoke($"Database version {loaded.Version} is outdated (current: 7), starting fresh");
+                    ScanProgress?.Invoke($"Database version {loaded.Version} is outdated (current: {ShaderDatabase.DATABASE_VERSION}), starting fresh");
                     return false;
                 }
                 _database = loaded;
