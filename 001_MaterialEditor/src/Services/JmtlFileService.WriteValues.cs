@@ -9,7 +9,7 @@ using MaterialEditor.Models;
 namespace MaterialEditor.Services;
 
 /// <summary>
-/// Writer for .2.jmtl / .2.mtl files.
+/// Writer for .jmtl / .mtl files: resolves the value each write field takes from a material.
 /// </summary>
 public partial class JmtlFileService
 {
