@@ -31,7 +31,7 @@ namespace MaterialEditor.Services;
 public class MtlFileService
 {
     private const uint KindInline = 0;
-    private const uint KindHollow = 1;
+    internal const uint KindHollow = 1;
 
     public MtlFile ReadFile(string filePath)
     {

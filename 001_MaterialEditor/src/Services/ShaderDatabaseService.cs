@@ -933,7 +933,7 @@ public class ShaderDatabaseService
         foreach (var propSchema in schema.Properties.Values)
         {
             var frequency = (float)propSchema.ObservationCount / schema.TotalObservations;
-            propSchema.IsCommon = frequency > 0.5f;
+            propSchema.IsCommon = frequency > ShaderDatabase.MAJORITY_THRESHOLD;
             propSchema.IsRequired = frequency > 0.95f;
         }
     }

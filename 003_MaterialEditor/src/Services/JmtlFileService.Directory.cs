@@ -849,7 +849,7 @@ public static int ImportTocHashesFrom(MtlFile file, string referenceMtlsPath)
                 // fixed size.
                 bw.Write(MtlFile.MAGIC_MTL);
                 bw.Write(MtlFile.MTL_VERSION_V4);
-                bw.Write(1u);
+                bw.Write(MtlFileService.KindHollow);
                 bw.Write(new byte[24]);
             }
 
